@@ -1,0 +1,69 @@
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using System;
+using System.Runtime.Serialization;
+using TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers;
+
+namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Actions
+{
+    [DataContract]
+    public class CreateNewTask : BaseAction
+    {
+        [DataMember]
+        public string Subject { get; set; }
+        [DataMember]
+        public string Description { get; set; }
+        [DataMember]
+        public string Priority { get; set; }
+
+
+        public override bool Execute(IOrganizationService service, EntityReference regarding)
+        {
+            Common.ThrowIfEntityReferenceIsNull(regarding);
+            string subject = Subject;
+            if (string.IsNullOrWhiteSpace(subject))
+                throw new ArgumentNullException("Error: ", "Subject undefined!");
+
+            try
+            {
+
+                var lead = service.Retrieve(regarding.LogicalName, regarding.Id, new ColumnSet(true));
+                var to = new EntityReference(lead.GetAttributeValue<EntityReference>("ownerid").LogicalName, lead.GetAttributeValue<EntityReference>("ownerid").Id);
+
+                Description = SlugsHelper.ReplaceSlugs(lead, Description, service);
+
+                Entity task = new Entity("task");
+                task.Attributes["subject"] = subject;
+                if (!string.IsNullOrWhiteSpace(Description))
+                    task.Attributes["description"] = Description;
+                task.Attributes["regardingobjectid"] = regarding;
+                task.Attributes["ownerid"] = to;
+                var prio = new OptionSetValue {Value = ConvertPriorityStringToInt(Priority)};
+                task.Attributes["prioritycode"] = prio;
+
+                service.Create(task);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+            }
+        }
+
+        private int ConvertPriorityStringToInt(string prioritystring)
+        {
+            switch (prioritystring)
+            {
+                case "Low":
+                {
+                        return 2;
+                    }
+                case "High":
+                {
+                        return 1;
+                    }
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using Microsoft.Xrm.Sdk;
+using System;
+using System.Runtime.Serialization;
+
+namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Actions
+{
+    [DataContract]
+    public class JumpToCampaign : BaseAction
+    {
+        [DataMember]
+        public Guid CampaignId { get; set; }
+        [DataMember]
+        public Guid StepId { get; set; }
+
+
+        public override bool Execute(IOrganizationService service, EntityReference regarding)
+        {
+            Guid campaignId = CampaignId;
+            if (CampaignId == Guid.Empty)
+                throw new ArgumentNullException("Error: ", "CampaignId undefined!");
+
+            Guid stepId = StepId;
+            if (StepId == Guid.Empty)
+                throw new ArgumentNullException("Error: ", "StepId undefined!");
+
+            try
+            {
+                Entity task = new Entity("bulkoperation");
+
+                if (regarding.LogicalName == "lead")
+                    task["campaignitemid"] = regarding;
+                else if (regarding.LogicalName == "contact")
+                    task["contactid"] = regarding;
+
+                task["campaign"] = new EntityReference("campaign", campaignId);
+                task["systemjob"] = new EntityReference("systemjob", stepId);
+
+                Guid taskID = service.Create(task);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+            }
+        }
+    }
+}
