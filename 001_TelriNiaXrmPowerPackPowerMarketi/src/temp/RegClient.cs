@@ -172,15 +172,6 @@ public class RegisterClient : ClientBase<IRegister>, IRegister
 	public RegisterClient()
 	{
 	}
-	public RegisterClient(string endpointConfigurationName) : base(endpointConfigurationName)
-	{
-	}
-	public RegisterClient(string endpointConfigurationName, string remoteAddress) : base(endpointConfigurationName, remoteAddress)
-	{
-	}
-	public RegisterClient(string endpointConfigurationName, EndpointAddress remoteAddress) : base(endpointConfigurationName, remoteAddress)
-	{
-	}
 	public RegisterClient(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
 	{
 	}

@@ -76,11 +76,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
         {
             var fetch = @"<fetch mapping='logical' distinct='true'>
         <entity name='msdyncrm_msdyncrm_salesaccelerator_msdy_4f02f68cf90147ea96f54cb08fe6175e'>
-          <attribute name='msdyncrm_salesacceleratorstepid' />
-          <attribute name='msdyncrm_name' />
+          <attribute name='msdyncrm_salesacceleratorstepid' alias='salesacceleratorstepid' />
+          <attribute name='msdyncrm_name' alias='msdyncrm_name' />
+          <attribute name='msdyncrm_name' alias='name' />
           <attribute name='msdyncrm_salesacceleratorstepid' />
           <attribute name='createdon' />
-          <attribute name='msdyncrm_steptype' />
+          <attribute name='msdyncrm_steptype' alias='msdyncrm_steptype' />
           <attribute name='msdyncrm_parentstepid' />
           <attribute name='msdyncrm_marketingemailid' />
           <attribute name='msdyncrm_marketingformid' />
@@ -144,7 +145,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
         {
             var fetch = @"<fetch mapping='logical' distinct='true'>
         <entity name='msdyncrm_localmarketingcampaign'>
-          <attribute name='msdyncrm_localmarketingcampaignid' />
+          <attribute name='msdyncrm_localmarketingcampaignid' alias='localmarketingcampaignid' />
           <attribute name='msdyncrm_marketingemailid' />
           <attribute name='msdyncrm_marketingformcompletedid' />
           <attribute name='msdyncrm_marketingformid' />
@@ -154,7 +155,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
           <attribute name='msdyncrm_othersalesacceleratorstep' />
           <attribute name='msdyncrm_parentstep' />
           <attribute name='msdyncrm_printhousemailing' />
-          <attribute name='msdyncrm_name' />
+          <attribute name='msdyncrm_name' alias='msdyncrm_name' />
           <attribute name='msdyncrm_waittime' />
           <attribute name='msdyncrm_waittimeunit' />
           <attribute name='msdyncrm_waituntildate' />

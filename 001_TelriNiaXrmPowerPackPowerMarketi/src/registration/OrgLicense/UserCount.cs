@@ -28,7 +28,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
         }
 
         private const string s_strEncryptionPublicKeyBase64 = "MIIBCgKCAQEAvaVKxDPnxsdIhRj1S1etJi/4QfCGOZphdZNNYDuV6Wfbyx72H4BaZk75td3ty5dqmhcJRL4b6qVHEupaC5TJK0Le3OXc1whGh3h0zIsRmuQ+YWlpFzevsOpG06TFHdMlyAvmh47tVd5K+E4zneNIdthQmkUhYeP8Of0XCRtIoap5/cKbWvgi3KU/LWyMeRlVSjoqyFu9QdEY3MFe/3ISMptEq7MYwK9faTL1BkpgyccmTw6i8t56HAgQP+7IrKCQr7T2eCek8n3hRXZuGfLGNgA7XvoT8nbMJWLysbFWt85tNE36u3xLARYOBzl6wQMgXRJZNHSxo6qRXxI4nQzHYwIDAQAB";
-        static private readonly RsaKeyParameters s_kpEncrption = new RsaKeyParameters(false,  // not a private key
+        static internal readonly RsaKeyParameters s_kpEncrption = new RsaKeyParameters(false,  // not a private key
                     new Org.BouncyCastle.Math.BigInteger(1, Convert.FromBase64String(s_strEncryptionPublicKeyBase64)),
                     new Org.BouncyCastle.Math.BigInteger(1, Convert.FromBase64String("Aw==")));
 

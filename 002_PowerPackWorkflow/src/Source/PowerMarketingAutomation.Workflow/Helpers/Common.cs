@@ -60,7 +60,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers
             return retVal;
         }
 
-        public static void ThrowIfEntityReferenceIsNull(EntityReference entityReference, string name = null, string message = null)
+        public static void ThrowIfEntityReferenceIsNull(this EntityReference entityReference, string name = null, string message = null)
         {
             if (entityReference == null)
             {

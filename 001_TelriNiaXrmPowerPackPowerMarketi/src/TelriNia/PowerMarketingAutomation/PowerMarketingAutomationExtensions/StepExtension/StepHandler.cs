@@ -140,14 +140,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                   
                     _success = true;
                 }
-                else if (strParams.StartsWith("add"))
-                {
-                    TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(regInfo, "pma", pvdr);
-                    var stepString = strParams.Substring(15);
-                    var stepObj = ConvertJsonToStep(stepString);
-                    CreateOrUpdateStep(pvdr, svc, stepObj);
-                    _success = true;
-                }
                 else if (strParams.StartsWith("addcamp"))
                 {
                     TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(regInfo, "pma", pvdr);
@@ -176,6 +168,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                     {
                         _success = true;
                     }
+                }
+                else if (strParams.StartsWith("add"))
+                {
+                    TelriNia.Xrm.PowerPack.Registration.LicenseKeyStatus.ConfirmRegistration(regInfo, "pma", pvdr);
+                    var stepString = strParams.Substring(15);
+                    var stepObj = ConvertJsonToStep(stepString);
+                    CreateOrUpdateStep(pvdr, svc, stepObj);
+                    _success = true;
                 }
                 else if (strParams.StartsWith("setstep"))
                 {
@@ -682,7 +682,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
             if(!string.IsNullOrWhiteSpace(bitlyApiKey))
             {
-                string bitlyApiUrl = string.Format("https://api-ssl.bitly.com/v3/shorten?access_token={0}&longUrl={1}", bitlyApiKey, longUrl);
+                string bitlyApiUrl = string.Format("{0}/v3/shorten?access_token={1}&longUrl={2}", Environment.GetEnvironmentVariable("POMA_BITLY_API_ADDRESS") ?? "https://api-ssl.bitly.com", bitlyApiKey, longUrl);
 
                 var bitlyRequest = WebRequest.Create(bitlyApiUrl) as HttpWebRequest;
                 

@@ -1,3 +1,4 @@
+using TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers;
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Collections.Generic;
@@ -55,6 +56,79 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
         public List<FileAttachment> FileAttachments { get; set; }
 
         #endregion Properties
+
+        #region Methods
+
+        public override bool Execute(IOrganizationService service, EntityReference regarding)
+        {
+            Common.ThrowIfEntityReferenceIsNull(regarding);
+
+            //validate the parameters are not null/empty
+            if (string.IsNullOrWhiteSpace(BundleName))
+                throw new ArgumentNullException("BundleName", "ArgumentCannotBeNull");
+
+            try
+            {
+                var bundle = new PowerShareBundle
+                {
+                    pops_name = BundleName,
+                    pops_cloudtitle = Title,
+                    pops_cloudsubtitle = SubTitle,
+                    pops_cloudstickynote = StickyNote,
+                    pops_cloudfootnote = FootNote,
+                    pops_emailbody = EmailText,
+                    pops_linktext = BundleLinkText,
+                    pops_subject = EmailSubject,
+                    pops_notifyme = NotifyMe,
+                    pops_headercolor = HeaderColor,
+                    pops_pops_powersharebundle_pops_powershareatta = FileAttachments
+                };
+                if (regarding.LogicalName == "lead")
+                    bundle.pops_LeadId = new Customer { Id = regarding.Id };
+                else
+                    bundle.pops_ContactId = new Customer { Id = regarding.Id };
+
+                var entity = new Entity("pops_powersharebundle");
+                entity.Attributes["pops_name"] = bundle.pops_name;
+                entity.Attributes["pops_cloudtitle"] = bundle.pops_cloudtitle;
+                entity.Attributes["pops_cloudsubtitle"] = bundle.pops_cloudsubtitle;
+                entity.Attributes["pops_cloudstickynote"] = bundle.pops_cloudstickynote;
+                entity.Attributes["pops_cloudfootnote"] = bundle.pops_cloudfootnote;
+                entity.Attributes["pops_emailbody"] = bundle.pops_emailbody;
+                entity.Attributes["pops_linktext"] = bundle.pops_linktext;
+                entity.Attributes["pops_subject"] = bundle.pops_subject;
+                entity.Attributes["pops_notifyme"] = bundle.pops_notifyme;
+                entity.Attributes["pops_headercolor"] = bundle.pops_headercolor;
+                entity.Attributes["pops_scheduledstart"] = DateTime.UtcNow;
+                entity.Attributes["pops_scheduledend"] = ExpiresOn;
+                if (bundle.pops_ContactId.LogicalName != null)
+                    entity.Attributes["pops_contactid"] = new EntityReference(bundle.pops_ContactId.LogicalName, bundle.pops_ContactId.Id);
+                if (bundle.pops_LeadId.LogicalName != null)
+                    entity.Attributes["pops_leadid"] = new EntityReference(bundle.pops_LeadId.LogicalName, bundle.pops_LeadId.Id);
+
+                var attachments = new EntityCollection();
+                foreach (var fileAttachment in bundle.pops_pops_powersharebundle_pops_powershareatta)
+                {
+                    var attachment = new Entity("pops_powershareattachment");
+                    attachment.Attributes["pops_name"] = fileAttachment.pops_name;
+                    attachment.Attributes["pops_documentguid"] = fileAttachment.pops_DocumentGUID.ToString();
+                    attachment.Attributes["pops_openedcount"] = fileAttachment.pops_openedcount;
+                    attachments.Entities.Add(attachment);
+                }
+                if (attachments.Entities.Count > 0)
+                    entity.RelatedEntities.Add(new Relationship("pops_pops_powersharebundle_pops_powershareatta"), attachments);
+
+                service.Create(entity);
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(string.Format("{0}", ex));
+            }
+        }
+
+        #endregion Methods
     }
 
     public class FileAttachment

@@ -1,0 +1,89 @@
+// Stand-in for the Dataverse host: an in-memory organization on FakeXrmEasy, with the plug-in context,
+// its service provider and the workflow host's extensions, so the plug-ins and activities run as they would there.
+using System;
+using System.Activities;
+using System.Collections.Generic;
+using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using FakeXrmEasy.Plugins;
+using Microsoft.Crm.Sdk.Messages;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Workflow;
+
+namespace PowerMarketingAutomation.Host
+{
+    public class FakeOrganization
+    {
+        public FakeOrganization(params Entity[] entities)
+        {
+            Context = MiddlewareBuilder.New()
+                .AddCrud()
+                .AddFakeMessageExecutors()
+                .AddFakeMessageExecutor<RemoveMemberListRequest>(new RemoveMemberListRequestExecutor())
+                .AddFakeMessageExecutor<ExecuteWorkflowRequest>(new ExecuteWorkflowRequestExecutor())
+                .AddFakeMessageExecutor<RetrieveOrganizationResourcesRequest>(new RetrieveOrganizationResourcesRequestExecutor())
+                .UseCrud()
+                .UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5)
+                .Build();
+            Context.Initialize(entities);
+            Service = Context.GetOrganizationService();
+            PluginContext = Context.GetDefaultPluginContext();
+            PluginContext.OrganizationName = "contoso";
+        }
+
+        public IXrmFakedContext Context { get; }
+
+        public IOrganizationService Service { get; }
+
+        public XrmFakedPluginExecutionContext PluginContext { get; }
+
+        public IServiceProvider ServiceProvider
+        {
+            get { return Context.GetPluginContextProperties().GetServiceProvider(PluginContext); }
+        }
+
+        /// <summary>
+        /// Runs a plug-in on a custom message with these input parameters and hands back its output parameters
+        /// </summary>
+        public ParameterCollection ExecutePlugin(IPlugin plugin, string messageName, ParameterCollection inputs)
+        {
+            PluginContext.MessageName = messageName;
+            PluginContext.InputParameters = inputs;
+            PluginContext.OutputParameters = new ParameterCollection();
+            Context.ExecutePluginWith(PluginContext, plugin);
+            return PluginContext.OutputParameters;
+        }
+
+        /// <summary>
+        /// Runs a workflow activity as the workflow host does, with its inputs, and hands back its outputs
+        /// </summary>
+        public IDictionary<string, object> InvokeActivity(CodeActivity activity, IDictionary<string, object> inputs)
+        {
+            var pluginProperties = Context.GetPluginContextProperties();
+            var invoker = new WorkflowInvoker(activity);
+            invoker.Extensions.Add(new WorkflowContext(PluginContext));
+            invoker.Extensions.Add(pluginProperties.TracingService);
+            invoker.Extensions.Add(pluginProperties.OrganizationServiceFactory);
+            return invoker.Invoke(inputs);
+        }
+
+        private class WorkflowContext : XrmFakedPluginExecutionContext, IWorkflowContext
+        {
+            public WorkflowContext(XrmFakedPluginExecutionContext context)
+            {
+                UserId = context.UserId;
+                InitiatingUserId = context.InitiatingUserId;
+                BusinessUnitId = context.BusinessUnitId;
+                OrganizationId = context.OrganizationId;
+                OrganizationName = context.OrganizationName;
+                CorrelationId = context.CorrelationId;
+                InputParameters = context.InputParameters;
+                OutputParameters = context.OutputParameters;
+            }
+        }
+    }
+}
