@@ -21,10 +21,8 @@ namespace PowerMarketingAutomation.Host
         {
             Context = MiddlewareBuilder.New()
                 .AddCrud()
-                .AddFakeMessageExecutors()
-                .AddFakeMessageExecutor<RemoveMemberListRequest>(new RemoveMemberListRequestExecutor())
-                .AddFakeMessageExecutor<ExecuteWorkflowRequest>(new ExecuteWorkflowRequestExecutor())
-                .AddFakeMessageExecutor<RetrieveOrganizationResourcesRequest>(new RetrieveOrganizationResourcesRequestExecutor())
+                .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly)
+                .AddFakeMessageExecutors(typeof(FakeOrganization).Assembly)
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5)
