@@ -30,6 +30,7 @@ namespace PowerMarketingAutomation.Host
             Context.Initialize(entities);
             Service = Context.GetOrganizationService();
             PluginContext = Context.GetDefaultPluginContext();
+            PluginContext.OrganizationId = Guid.NewGuid();
             PluginContext.OrganizationName = "contoso";
         }
 
