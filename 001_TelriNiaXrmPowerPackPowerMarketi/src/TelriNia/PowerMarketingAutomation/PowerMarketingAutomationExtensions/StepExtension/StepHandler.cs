@@ -379,12 +379,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             if (entityType == "117520000")
             {
                 entityType = "account";
-                marketingListMemberEntityType = "listaccount";
+                marketingListMemberEntityType = "accountid";
             }
             else if (entityType == "117520001")
             {
                 entityType = "contact";
-                marketingListMemberEntityType = "listcontact";
+                marketingListMemberEntityType = "contactid";
             }
             
             EntityCollection listMembers = new EntityCollection();

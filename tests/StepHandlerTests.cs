@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using PowerMarketingAutomation.Host;
+using TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtension;
+using Xunit;
+
+namespace PowerMarketingAutomation.Tests
+{
+    /// <summary>
+    /// The licensed commands stop at the licence check from the start; their work is tried behind it,
+    /// through the private methods that each command calls.
+    /// </summary>
+    public class StepHandlerTests
+    {
+        private readonly StepHandler _handler = new StepHandler();
+
+        private object Call(string method, params object[] arguments)
+        {
+            var found = typeof(StepHandler).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Single(m => m.Name == method && m.GetParameters().Length == arguments.Length);
+            try
+            {
+                return found.Invoke(_handler, arguments);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        private static Entity Get(FakeOrganization organization, Entity entity)
+        {
+            return organization.Service.Retrieve(entity.LogicalName, entity.Id, new ColumnSet(true));
+        }
+
+        [Theory]
+        [InlineData("addorupdatestep{{}}")]
+        [InlineData("addcamp{0}|[]|null")]
+        [InlineData("addbulk....[]")]
+        [InlineData("setstep.........{{}}")]
+        [InlineData("makebitly...http://contoso.com")]
+        [InlineData("design......{0}|list|[]")]
+        [InlineData("deletecamp...{0}")]
+        [InlineData("report....{0}")]
+        public void EachLicensedCommandStopsAtTheLicenceCheck(string command)
+        {
+            var json = ExtensionPluginTests.Run(new FakeOrganization(), "StepHandler", string.Format(command, Guid.NewGuid()));
+
+            Assert.Contains("\"Success\":false", json);
+            Assert.Contains("not registered for this power pack: No license key is stored.", json);
+        }
+
+        [Fact]
+        public void AddCreatesTheStepAndLinksItUnderItsParentOrUpdatesIt()
+        {
+            var campaign = new Entity("campaign", Guid.NewGuid());
+            var parent = new Entity("campaignactivity", Guid.NewGuid()) { ["name"] = "Parent" };
+            var next = new Entity("campaignactivity", Guid.NewGuid()) { ["name"] = "Next" };
+            var organization = new FakeOrganization(campaign, parent, next);
+            var step = new Step
+            {
+                Campaign = campaign.Id, Name = "Wait a day", Description = new string('d', 2001), Data = "{\"PowerWait\"{}", Type = "Decision",
+                ParentId = parent.Id, ParentPath = false, Next = new NextStep { TrueStep = next.Id }
+            };
+
+            Call("CreateOrUpdateStep", organization.ServiceProvider, organization.Service, step);
+
+            var created = organization.Service.Retrieve("campaignactivity", _handler.Id.Value, new ColumnSet(true));
+            Assert.Equal("Wait a day", created["name"]);
+            Assert.Equal(new string('d', 1996) + " ...", created["description"]);
+            Assert.Equal("{\"PowerWait\"{}", created["data"]);
+            Assert.Equal(722710001, created.GetAttributeValue<OptionSetValue>("stepactiontype").Value);
+            Assert.Equal(next.Id, created.GetAttributeValue<EntityReference>("truestepid").Id);
+            Assert.Equal(campaign.Id, created.GetAttributeValue<EntityReference>("campaign").Id);
+            Assert.Equal(created.Id, Get(organization, parent).GetAttributeValue<EntityReference>("falsestepid").Id);
+            Assert.Null(Get(organization, parent).GetAttributeValue<EntityReference>("truestepid"));
+
+            step.Id = created.Id;
+            step.Name = "Wait two days";
+            step.Description = "short";
+            Call("CreateOrUpdateStep", organization.ServiceProvider, organization.Service, step);
+
+            var updated = Get(organization, created);
+            Assert.Equal("Wait two days", updated["name"]);
+            Assert.Equal("short", updated["description"]);
+            Assert.Equal(3, organization.Context.CreateQuery("campaignactivity").Count());
+        }
+
+        [Fact]
+        public void AddCampDeletesTheListedStepsAndSetTheFirstStep()
+        {
+            var first = new Entity("campaignactivity", Guid.NewGuid());
+            var gone = new Entity("campaignactivity", Guid.NewGuid());
+            var campaign = new Entity("campaign", Guid.NewGuid());
+            var organization = new FakeOrganization(campaign, first, gone);
+
+            Call("DeleteAdItem", organization.Service, new List<Guid> { gone.Id });
+            Call("AddStepToItem", campaign.Id, first.Id, organization.Service);
+
+            Assert.Equal(first.Id, organization.Context.CreateQuery("campaignactivity").Single().Id);
+            Assert.Equal(first.Id, Get(organization, campaign).GetAttributeValue<EntityReference>("firststepid").Id);
+        }
+
+        [Fact]
+        public void AddBulkRelinksTheStepsAndReportsAFault()
+        {
+            var a = new Entity("campaignactivity", Guid.NewGuid()) { ["falsestepid"] = new EntityReference("campaignactivity", Guid.NewGuid()) };
+            var b = new Entity("campaignactivity", Guid.NewGuid());
+            var organization = new FakeOrganization(a, b);
+
+            var success = (bool)Call("UpdateSteps", organization.Service, new List<Step>
+            {
+                new Step { Id = a.Id, Next = new NextStep { TrueStep = b.Id } },
+                new Step { Id = b.Id, Next = new NextStep { FalseStep = a.Id } }
+            });
+
+            Assert.True(success);
+            Assert.Equal(b.Id, Get(organization, a).GetAttributeValue<EntityReference>("truestepid").Id);
+            Assert.Null(Get(organization, a).GetAttributeValue<EntityReference>("falsestepid"));
+            Assert.Equal(a.Id, Get(organization, b).GetAttributeValue<EntityReference>("falsestepid").Id);
+
+            var missing = Guid.NewGuid();
+            success = (bool)Call("UpdateSteps", organization.Service, new List<Step> { new Step { Id = missing, Next = new NextStep() } });
+
+            Assert.False(success);
+            Assert.Contains(missing.ToString(), _handler.ErrorMessage);
+        }
+
+        [Fact]
+        public void DesignAddsAPartyOnTheFirstStepForEachAccountContactAndListMember()
+        {
+            var campaign = new Entity("campaign", Guid.NewGuid());
+            var stepId = Guid.NewGuid();
+            var account = new Entity("account", Guid.NewGuid());
+            var contacts = Enumerable.Range(0, 3).Select(i => new Entity("contact", Guid.NewGuid())).ToList();
+            var list = new Entity("list", Guid.NewGuid());
+            var members = contacts.Select(c => new Entity("listmember", Guid.NewGuid()) { ["listid"] = list.ToEntityReference(), ["entityid"] = c.ToEntityReference() });
+            var organization = new FakeOrganization(new[] { campaign, account, list }.Concat(contacts).Concat(members).ToArray());
+
+            Call("CreateAdItem", campaign.Id, stepId, "account", account.Id, organization.Service, "list info", "Fabrikam");
+            var listMembers = (EntityCollection)Call("GetMarketingListMember", list.Id, "117520001", organization.Service);
+            Call("CreateActivitiesForMarketingList", organization.Service, 2, listMembers, campaign.Id, stepId, "list info");
+
+            var parties = organization.Context.CreateQuery("activityparty").ToList();
+            Assert.Equal(4, parties.Count);
+            Assert.All(parties, p => Assert.Equal(stepId, p.GetAttributeValue<EntityReference>("campaignactivity").Id));
+            Assert.All(parties, p => Assert.Equal(campaign.Id, p.GetAttributeValue<EntityReference>("campaign").Id));
+            Assert.Equal("Fabrikam|list info", parties.Single(p => p.Contains("accounttemplateid"))["name"]);
+            Assert.Equal(contacts.Select(c => c.Id).OrderBy(g => g), parties.Where(p => p.Contains("contacttemplateid")).Select(p => p.GetAttributeValue<EntityReference>("contacttemplateid").Id).OrderBy(g => g));
+        }
+
+        [Fact]
+        public void DeleteCampGivesTheCampaignsNameAndFirstStep()
+        {
+            var first = Guid.NewGuid();
+            var campaign = new Entity("campaign", Guid.NewGuid()) { ["name"] = "Autumn", ["firststepid"] = new EntityReference("campaignactivity", first) { Name = "Start" } };
+
+            Call("GetStepNames", campaign.Id, new FakeOrganization(campaign).Service);
+
+            Assert.Equal("Autumn", _handler.CampaignName);
+            Assert.Equal(first, _handler.FirstStep);
+            Assert.Equal("Start", _handler.FirstStepName);
+        }
+
+        [Fact]
+        public void ReportCountsActiveAndInactiveMembersPerStep()
+        {
+            var step = Guid.NewGuid();
+            var other = Guid.NewGuid();
+            Entity Row(Guid activity, int deleted, int count) => new Entity("activityparty")
+            {
+                ["campaignactivityid"] = new AliasedValue("activityparty", "activityid", activity),
+                ["ispartydeleted"] = new AliasedValue("activityparty", "ispartydeleted", new OptionSetValue(deleted)),
+                ["totalcount"] = new AliasedValue("activityparty", "partyid", count)
+            };
+            var rows = new EntityCollection(new List<Entity> { Row(step, 1, 5), Row(step, 0, 2), Row(other, 0, 7) });
+
+            var report = (Dictionary<Guid, StepReport>)Call("ParseReportResult", new Dictionary<Guid, StepReport>(), rows);
+
+            Assert.Equal(5, report[step].ActiveUsers);
+            Assert.Equal(2, report[step].InactiveUsers);
+            Assert.Equal(0, report[other].ActiveUsers);
+            Assert.Equal(7, report[other].InactiveUsers);
+        }
+
+        [Fact]
+        public void MakeBitlyShortensThroughBitlyWithTheBitlyUsersKey()
+        {
+            using (var bitly = new BitlyServer("R_key"))
+            {
+                Environment.SetEnvironmentVariable("POMA_BITLY_API_ADDRESS", bitly.Address);
+                var organization = new FakeOrganization();
+
+                Call("CreateBitlyAndOutput", organization.Service, "http://contoso.com/spring");
+                Assert.Equal("", _handler.BitlyUrl);
+
+                var user = new Entity("systemuser") { ["firstname"] = "bitly.api", ["passwordhash"] = "R_key" };
+                user.Id = organization.Service.Create(user);
+                Call("CreateBitlyAndOutput", organization.Service, "http://contoso.com/spring");
+                var first = _handler.BitlyUrl;
+                Call("CreateBitlyAndOutput", organization.Service, "http://contoso.com/spring");
+                Assert.StartsWith(bitly.Address + "/", first);
+                Assert.Equal(first, _handler.BitlyUrl);
+                Call("CreateBitlyAndOutput", organization.Service, "http://contoso.com/autumn");
+                Assert.NotEqual(first, _handler.BitlyUrl);
+
+                organization.Service.Update(new Entity("systemuser", user.Id) { ["passwordhash"] = "wrong" });
+                Call("CreateBitlyAndOutput", organization.Service, "http://contoso.com/spring");
+                Assert.Equal("", _handler.BitlyUrl);
+            }
+        }
+    }
+}
