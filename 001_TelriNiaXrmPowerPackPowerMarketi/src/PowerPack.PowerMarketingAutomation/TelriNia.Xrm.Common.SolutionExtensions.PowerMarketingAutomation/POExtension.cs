@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 using Microsoft.Xrm.Sdk;
+using TelriNia.Xrm.PowerPack.Registration;
 
 namespace TelriNia.Xrm.Common
 {
@@ -11,23 +10,9 @@ namespace TelriNia.Xrm.Common
     /// An extension that the power pack pages call with a parameter string; it answers with its own data contract as JSON
     /// </summary>
     [DataContract]
-    public abstract class POExtension
+    public abstract class POExtension : JSONserializable
     {
         public abstract string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc);
-
-        public string ToJSONString()
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                DataContractJsonSerializer ser = new DataContractJsonSerializer(this.GetType());
-                ser.WriteObject(ms, this);
-                ms.Position = 0;
-                using (StreamReader sr = new StreamReader(ms))
-                {
-                    return sr.ReadToEnd();
-                }
-            }
-        }
 
         /// <summary>
         /// Reads key=value pairs joined by '&amp;', the values URL-escaped
