@@ -169,22 +169,33 @@ namespace PowerMarketingAutomation.Tests
         [Fact]
         public void ReportCountsActiveAndInactiveMembersPerStep()
         {
-            var step = Guid.NewGuid();
-            var other = Guid.NewGuid();
-            Entity Row(Guid activity, int deleted, int count) => new Entity("activityparty")
+            var campaign = new EntityReference("campaign", Guid.NewGuid());
+            var day = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
+            Entity Step(EntityReference regarding)
             {
-                ["campaignactivityid"] = new AliasedValue("activityparty", "activityid", activity),
-                ["ispartydeleted"] = new AliasedValue("activityparty", "ispartydeleted", new OptionSetValue(deleted)),
-                ["totalcount"] = new AliasedValue("activityparty", "partyid", count)
+                var id = Guid.NewGuid();
+                return new Entity("activitypointer", id) { ["activityid"] = id, ["regardingobjectid"] = regarding };
+            }
+            Entity Party(Entity step, bool deleted) => new Entity("activityparty", Guid.NewGuid())
+            {
+                ["activityid"] = new EntityReference("activitypointer", step.Id),
+                ["ispartydeleted"] = deleted,
+                ["partyid"] = new EntityReference("contact", Guid.NewGuid()),
+                ["overriddencreatedon"] = day
             };
-            var rows = new EntityCollection(new List<Entity> { Row(step, 1, 5), Row(step, 0, 2), Row(other, 0, 7) });
+            var first = Step(campaign);
+            var second = Step(campaign);
+            var other = Step(new EntityReference("campaign", Guid.NewGuid()));
+            var organization = new FakeOrganization(first, second, other,
+                Party(first, true), Party(first, true), Party(first, false), Party(second, false), Party(other, true));
 
-            var report = (Dictionary<Guid, StepReport>)Call("ParseReportResult", new Dictionary<Guid, StepReport>(), rows);
+            var report = (Dictionary<Guid, StepReport>)Call("GetReportData", campaign.Id, organization.Service);
 
-            Assert.Equal(5, report[step].ActiveUsers);
-            Assert.Equal(2, report[step].InactiveUsers);
-            Assert.Equal(0, report[other].ActiveUsers);
-            Assert.Equal(7, report[other].InactiveUsers);
+            Assert.Equal(2, report.Count);
+            Assert.Equal(2, report[first.Id].ActiveUsers);
+            Assert.Equal(1, report[first.Id].InactiveUsers);
+            Assert.Equal(0, report[second.Id].ActiveUsers);
+            Assert.Equal(1, report[second.Id].InactiveUsers);
         }
 
         [Fact]

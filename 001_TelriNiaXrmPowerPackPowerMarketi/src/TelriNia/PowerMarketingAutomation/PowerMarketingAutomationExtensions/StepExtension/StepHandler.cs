@@ -315,7 +315,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                                                         </filter>
                                                     </link-entity>
                                                     <link-entity name='systemuser' to='partyid' from='systemuserid' link-type='outer' alias='systemuser' >
-                                                        <attribute name='systemuserid' alias='systemuserid' />
                                                     </link-entity>
                                                 </entity>
                                             </fetch>", campaignId.ToString());
@@ -334,15 +333,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
                 StepReport stepReport = null;
                 if(entity.GetAttributeValue<AliasedValue>("campaignactivityid") != null) {
-                    activeId = (Guid)entity.GetAttributeValue<AliasedValue>("campaignactivityid").Value;
+                    activeId = ((EntityReference)entity.GetAttributeValue<AliasedValue>("campaignactivityid").Value).Id;
                     stepReports.TryGetValue(activeId, out stepReport);
                 }
                 if (entity.GetAttributeValue<AliasedValue>("ispartydeleted") != null)
                 {
-                    var OptionSetValueResult = (OptionSetValue)entity.GetAttributeValue<AliasedValue>("ispartydeleted").Value;
-                    if (OptionSetValueResult != null) {
-                        activeState = OptionSetValueResult.Value;
-                    }
+                    activeState = (bool)entity.GetAttributeValue<AliasedValue>("ispartydeleted").Value ? 1 : 0;
                 }
                 if (entity.GetAttributeValue<AliasedValue>("totalcount") != null) {
                     totalCount = (int)entity.GetAttributeValue<AliasedValue>("totalcount").Value;
