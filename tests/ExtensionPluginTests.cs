@@ -93,17 +93,37 @@ namespace PowerMarketingAutomation.Tests
         }
 
         [Fact]
-        public void GetAutomationCampaignGivesAnEmptyPageForACampaignWithNoNurtureRecords()
+        public void GetAutomationCampaignGivesAPageOfTheLatestNurtureRecordOfEachName()
         {
-            var organization = new FakeOrganization();
+            var campaignId = Guid.NewGuid();
+            Entity Nurture(Guid campaign, string name, int stepType, int day) => new Entity("msdyncrm_msdyncrm_salesaccelerator_msdy_4f02f68cf90147ea96f54cb08fe6175e", Guid.NewGuid())
+            {
+                ["msdyncrm_salesacceleratorid"] = campaign, ["msdyncrm_activitytype"] = "printhousemailing", ["msdyncrm_name"] = name,
+                ["msdyncrm_salesacceleratorstepid"] = Guid.NewGuid(), ["msdyncrm_steptype"] = new OptionSetValue(stepType),
+                ["createdon"] = new DateTime(2026, 5, day, 8, 0, 0, DateTimeKind.Utc)
+            };
+            var laterFlyer = Nurture(campaignId, "Flyer", 722710002, 20);
+            var local = new Entity("msdyncrm_localmarketingcampaign", campaignId) { ["msdyncrm_name"] = "Local", ["createdon"] = new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc) };
+            var organization = new FakeOrganization(Nurture(campaignId, "Flyer", 722710000, 10), laterFlyer,
+                Nurture(campaignId, "Catalogue", 722710000, 15), Nurture(Guid.NewGuid(), "Other", 722710002, 25), local);
+            string Page(int number, int size) => Run(organization, "GetAutomationCampaign",
+                "{\"NurtureCampaignID\":\"" + campaignId + "\",\"CurrentUserID\":\"" + Guid.NewGuid() + "\",\"PageNumber\":" + number + ",\"PageSize\":" + size + "}");
 
-            var json = Run(organization, "GetAutomationCampaign",
-                "{\"NurtureCampaignID\":\"" + Guid.NewGuid() + "\",\"CurrentUserID\":\"" + Guid.NewGuid() + "\",\"PageNumber\":1,\"PageSize\":10}");
+            var json = Page(1, 10);
 
-            Assert.Contains("\"entityCollection\":[]", json);
-            Assert.Contains("\"TotalRecords\":0", json);
+            Assert.Contains("\"entityCollection\":[{\"CreatedOn\":\"05\\/20\\/2026 08:00 AM\",\"EntityID\":\"" + laterFlyer["msdyncrm_salesacceleratorstepid"]
+                + "\",\"EntityName\":\"campaignactivity\",\"FullName\":\"Flyer\",\"Name\":\"Flyer\",\"StepType\":\"Action\"},{\"CreatedOn\":\"05\\/15\\/2026 08:00 AM\"", json);
+            Assert.Contains("\"FullName\":\"Catalogue\",\"Name\":\"Catalogue\",\"StepType\":\"Wait\"},{\"CreatedOn\":\"05\\/01\\/2026 08:00 AM\",\"EntityID\":\"" + campaignId, json);
+            Assert.Contains("\"TotalRecords\":3", json);
             Assert.Contains("\"MoreRecords\":false", json);
-            Assert.Contains("\"PageSize\":10", json);
+            Assert.DoesNotContain("Other", json);
+
+            json = Page(1, 2);
+            Assert.Contains("\"MoreRecords\":true", json);
+            Assert.DoesNotContain("Local", json);
+            json = Page(2, 2);
+            Assert.Contains("\"entityCollection\":[{\"CreatedOn\":\"05\\/01\\/2026 08:00 AM\",\"EntityID\":\"" + campaignId + "\",\"EntityName\":\"localmarketingcampaign\",\"FullName\":\"Local\"", json);
+            Assert.Contains("\"TotalRecords\":3", json);
         }
 
         [Fact]

@@ -3,6 +3,8 @@
 using System;
 using System.Activities;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.Enums;
 using FakeXrmEasy.Middleware;
@@ -11,6 +13,8 @@ using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Workflow;
 
 namespace PowerMarketingAutomation.Host
@@ -20,6 +24,7 @@ namespace PowerMarketingAutomation.Host
         public FakeOrganization(params Entity[] entities)
         {
             Context = MiddlewareBuilder.New()
+                .Use(next => (context, request) => AnswerAliases(request, next(context, request)))
                 .AddCrud()
                 .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly)
                 .AddFakeMessageExecutors(typeof(FakeOrganization).Assembly)
@@ -68,6 +73,32 @@ namespace PowerMarketingAutomation.Host
             invoker.Extensions.Add(pluginProperties.TracingService);
             invoker.Extensions.Add(pluginProperties.OrganizationServiceFactory);
             return invoker.Invoke(inputs);
+        }
+
+        /// <summary>
+        /// Puts each aliased column of a fetch's main entity on the returned records under its alias, as an
+        /// AliasedValue, the way Dataverse answers it (FakeXrmEasy answers it under the column's own name)
+        /// </summary>
+        private static OrganizationResponse AnswerAliases(OrganizationRequest request, OrganizationResponse response)
+        {
+            if (!(request is RetrieveMultipleRequest retrieve) || !(retrieve.Query is FetchExpression fetch))
+                return response;
+            var entity = XDocument.Parse(fetch.Query).Root.Element("entity");
+            var aliased = entity.Elements("attribute")
+                .Where(a => a.Attribute("alias") != null && a.Attribute("aggregate") == null && a.Attribute("groupby") == null)
+                .ToList();
+            foreach (var record in ((RetrieveMultipleResponse)response).EntityCollection.Entities)
+            {
+                var values = new AttributeCollection();
+                values.AddRange(record.Attributes);
+                foreach (var attribute in aliased)
+                {
+                    var name = (string)attribute.Attribute("name");
+                    if (values.Contains(name))
+                        record[(string)attribute.Attribute("alias")] = new AliasedValue((string)entity.Attribute("name"), name, values[name]);
+                }
+            }
+            return response;
         }
 
         private class WorkflowContext : XrmFakedPluginExecutionContext, IWorkflowContext
