@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FakeXrmEasy.Abstractions;
-using FakeXrmEasy.Extensions;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using PowerMarketingAutomation.Host;
 using Xunit;
@@ -63,10 +61,9 @@ namespace PowerMarketingAutomation.Tests
         [Fact]
         public void AStoredKeyThatDoesNotVerifyStopsTheActivity()
         {
-            var organization = new FakeOrganization(new Entity("yas_configuration", Guid.NewGuid()) { ["yas_name"] = "CurrentRegistrationConfirmation", ["yas_value"] = "bm90IGEga2V5" });
-            var metadata = new EntityMetadata { LogicalName = "yas_configuration" };
-            metadata.SetAttributeCollection(new[] { "yas_configurationid", "yas_name", "yas_value", "createdon" }.Select(name => new StringAttributeMetadata { LogicalName = name }));
-            organization.Context.InitializeMetadata(metadata);
+            var key = new Entity("yas_configuration", Guid.NewGuid()) { ["yas_name"] = "CurrentRegistrationConfirmation", ["yas_value"] = "bm90IGEga2V5" };
+            var organization = new FakeOrganization(key);
+            organization.DeclareColumns(key);
 
             var outputs = organization.InvokeActivity(new Activities.Wait(), new Dictionary<string, object> { ["Data"] = "{\"PowerWait\"{}" });
 

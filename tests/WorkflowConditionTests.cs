@@ -1,7 +1,6 @@
 extern alias workflow;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Xrm.Sdk;
 using PowerMarketingAutomation.Host;
 using Xunit;
@@ -11,33 +10,112 @@ using workflow::TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.
 namespace PowerMarketingAutomation.Tests
 {
     /// <summary>
-    /// Conditions built from their data string as Check builds them. FakeXrmEasy evaluates only the fetches that
-    /// have no arithmetic condition (gt, on-or-after) on a late-bound column: see README.md.
+    /// Conditions built from their data string as Check builds them, evaluated on an organization that knows the
+    /// types of the columns that their fetches read
     /// </summary>
     public class WorkflowConditionTests
     {
         private static readonly EntityReference Contact = new EntityReference("contact", Guid.NewGuid());
+        private static readonly EntityReference OtherContact = new EntityReference("contact", Guid.NewGuid());
+        private static readonly DateTime Recent = DateTime.UtcNow.AddHours(-1);
+        private static readonly DateTime Old = DateTime.UtcNow.AddDays(-5);
 
         public static IEnumerable<object[]> Conditions()
         {
-            var visit = new Entity("powerwebtrafficvisit", Guid.NewGuid()) { ["powerwebtrafficvisitpagename"] = "home page" };
+            var email = new Entity("email", Guid.NewGuid())
+            {
+                ["subject"] = "Spring offer", ["createdon"] = Recent, ["regardingobjectid"] = Contact, ["poma_emailopencount"] = 1,
+                ["activityid"] = null, ["from"] = null, ["to"] = null
+            };
+            yield return Case<PowerEmailOpen>("{\"PowerEmailOpenCheck\"{\"Subject\":\"Spring\",\"Operator\":\"like\",\"OpenedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { email }, new[] { With(email, "poma_emailopencount", 0) });
+            yield return Case<PowerEmailSent>("{\"PowerEmailSentCheck\"{\"Subject\":\"Spring offer\",\"Operator\":\"eq\",\"SentInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { email }, new[] { With(email, "createdon", Old) });
+
+            var linkClick = new Entity("powerma_emaillinkclick", Guid.NewGuid())
+            {
+                ["powerma_sourceurl"] = "http://contoso.com/spring", ["createdon"] = Recent, ["powerma_regardingcontactid"] = Contact,
+                ["powerma_emailaddress"] = null, ["powerma_regardingemailid"] = null
+            };
+            yield return Case<PowerEmailURLClick>("{\"PowerEmailURLClickCheck\"{\"SourceUrl\":\"contoso.com/spring\",\"Operator\":\"like\",\"ClickedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { linkClick }, new[] { With(linkClick, "powerma_regardingcontactid", OtherContact) });
+
+            var mailChimpOpen = new Entity("powerma_mailchimpmessageclick", Guid.NewGuid())
+            {
+                ["powerma_regardingemailname"] = "Spring offer", ["createdon"] = Recent, ["powerma_regardingcontactid"] = Contact
+            };
+            yield return Case<PowerMailChimpOpen>("{\"PowerMailChimpOpenCheck\"{\"Subject\":\"Spring\",\"Operator\":\"like\",\"OpenedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { mailChimpOpen }, new[] { With(mailChimpOpen, "createdon", Old) });
+
+            var mailChimpClick = new Entity("powerma_mailchimpclick", Guid.NewGuid())
+            {
+                ["powerma_url"] = "http://contoso.com/spring", ["createdon"] = Recent, ["powerma_regardingcontactid"] = Contact, ["powerma_regardingcampaign"] = null
+            };
+            yield return Case<PowerMailChimpURLClick>("{\"PowerMailChimpURLClickCheck\"{\"SourceUrl\":\"spring\",\"Operator\":\"like\",\"ClickedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { mailChimpClick }, new[] { With(mailChimpClick, "powerma_url", "http://contoso.com/autumn") });
+
+            var score = new Entity("mktsolver_contact", Guid.NewGuid()) { ["regardingobjectidtype"] = "contact", ["regardingobjectid"] = Contact, ["score"] = 70 };
+            yield return Case<PowerScoreCheck>("{\"PowerForScoreCheck\"{\"Operator\":\"gt\",\"Score\":50}",
+                new[] { score }, new[] { With(score, "score", 40) });
+
+            var form = new Entity("mara_powerform", Guid.NewGuid()) { ["mara_name"] = "Sign up form" };
+            var formSubmitted = new Entity("mara_powerformsubmitted", Guid.NewGuid()) { ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_powerform"] = form.ToEntityReference() };
+            yield return Case<PowerWebFormSubmit>("{\"PowerWebFormSubmitCheck\"{\"WebFormName\":\"Sign up\",\"Operator\":\"like\",\"SubmittedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { formSubmitted, form }, new[] { With(formSubmitted, "mara_contact", OtherContact), form });
+
+            var survey = new Entity("mara_survey", Guid.NewGuid()) { ["mara_name"] = "Feedback" };
+            var surveySubmitted = new Entity("mara_surveysubmitted", Guid.NewGuid()) { ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_survey"] = survey.ToEntityReference() };
+            yield return Case<PowerSurveySubmit>("{\"PowerSurveySubmitCheck\"{\"SurveyName\":\"Feedback\",\"Operator\":\"eq\",\"SubmittedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { surveySubmitted, survey }, new[] { With(surveySubmitted, "createdon", Old), survey });
+
+            var sms = new Entity("mara_sentsms", Contact.Id) { ["mara_name"] = "Reply", ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_sentdatetime"] = Recent };
+            yield return Case<PowerSMSMessageReceived>("{\"PowerSMSMessageReceivedCheck\"{\"ReceivedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { sms }, new[] { With(sms, "createdon", Old) });
+
+            var connection = new Entity("mara_powerformconnection", Guid.NewGuid());
+            var attachment = new Entity("mara_sharedattachment", Guid.NewGuid())
+            {
+                ["createdon"] = Recent, ["mara_shareduniqueidentifier"] = form.Id, ["mara_attachmentname"] = "brochure.pdf",
+                ["mara_contactopenedat"] = Recent, ["mara_sharedattachmentconnectionid"] = connection.ToEntityReference()
+            };
+            yield return Case<PowerShareAttachmentOpen>("{\"PowerShareAttachmentOpenCheck\"{\"AttachmentName\":\"brochure\",\"Operator\":\"like\",\"OpenedInTheLast\":2,\"Unit\":\"days\"}",
+                new[] { attachment, connection }, new[] { With(attachment, "mara_contactopenedat", null), connection }, form.ToEntityReference());
+
+            var visit = new Entity("powerwebtrafficvisit", Guid.NewGuid()) { ["powerwebtrafficvisitpagename"] = "home page", ["createdon"] = Recent };
+            var visitor = new Entity("powerwebtrafficvisit_contact", Guid.NewGuid()) { ["powerwebtrafficvisitid"] = visit.Id, ["powerwebtrafficvisit_contactid"] = Contact.Id };
             yield return Case<PowerWebTrafficVisit>("{\"PowerWebTrafficVisitCheck\"{\"PageName\":\"home\",\"Operator\":\"like\",\"VisitedInTheLast\":4,\"Unit\":\"hour\"}",
-                new Entity("powerwebtrafficvisit_contact", Guid.NewGuid()) { ["powerwebtrafficvisitid"] = visit.Id, ["powerwebtrafficvisit_contactid"] = Contact.Id }, visit);
+                new[] { visitor, visit }, new[] { With(visitor, "powerwebtrafficvisit_contactid", OtherContact.Id), visit });
+
             yield return Case<PowerZapEventRegistered>("{\"PowerZapEventRegisteredCheck\"{\"EventName\":\"Expo\",\"Operator\":\"like\"}",
-                new Entity("powerzapbasedregistrant", Contact.Id));
+                new[] { new Entity("powerzapbasedregistrant", Contact.Id) }, new[] { new Entity("powerzapbasedregistrant", OtherContact.Id) });
         }
 
-        private static object[] Case<T>(string data, Entity match, params Entity[] others) where T : BaseCondition
+        private static Entity With(Entity record, string column, object value)
         {
-            return new object[] { typeof(T).Name, (Func<BaseCondition>)(() => WorkflowActionTests.Model<T>(data)), match, others };
+            var copy = new Entity(record.LogicalName, record.Id);
+            copy.Attributes.AddRange(record.Attributes);
+            copy[column] = value;
+            return copy;
+        }
+
+        private static object[] Case<T>(string data, Entity[] match, Entity[] nearMiss, EntityReference regarding = null) where T : BaseCondition
+        {
+            return new object[] { typeof(T).Name, (Func<BaseCondition>)(() => WorkflowActionTests.Model<T>(data)), regarding ?? Contact, match, nearMiss };
+        }
+
+        private static IOrganizationService Organization(Entity[] records)
+        {
+            var organization = new FakeOrganization(records);
+            organization.DeclareColumns(records);
+            return organization.Service;
         }
 
         [Theory]
         [MemberData(nameof(Conditions))]
-        public void IsTrueOnlyForAMatchingRecord(string condition, Func<BaseCondition> build, Entity match, Entity[] others)
+        public void IsTrueForAMatchingRecordAndFalseForANearMiss(string condition, Func<BaseCondition> build, EntityReference regarding, Entity[] match, Entity[] nearMiss)
         {
-            Assert.False(build().Evaluate(new FakeOrganization(others).Service, Contact), condition + " with no record");
-            Assert.True(build().Evaluate(new FakeOrganization(others.Append(match).ToArray()).Service, Contact), condition + " with a matching record");
+            Assert.True(build().Evaluate(Organization(match), regarding), condition + " with a matching record");
+            Assert.False(build().Evaluate(Organization(nearMiss), regarding), condition + " with a near miss");
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Xml.Linq;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Extensions;
 using FakeXrmEasy.Middleware;
 using FakeXrmEasy.Middleware.Crud;
 using FakeXrmEasy.Middleware.Messages;
@@ -14,6 +15,7 @@ using FakeXrmEasy.Plugins;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Workflow;
 
@@ -48,6 +50,36 @@ namespace PowerMarketingAutomation.Host
         public IServiceProvider ServiceProvider
         {
             get { return Context.GetPluginContextProperties().GetServiceProvider(PluginContext); }
+        }
+
+        /// <summary>
+        /// Declares the columns of these records' entities as a Dataverse organization knows them, each typed by its
+        /// value in the records (a column that holds null as text): fetches then compare them by type, and refuse a
+        /// column that is not declared
+        /// </summary>
+        public void DeclareColumns(params Entity[] records)
+        {
+            foreach (var entity in records.GroupBy(record => record.LogicalName))
+            {
+                var metadata = new EntityMetadata { LogicalName = entity.Key };
+                metadata.SetAttributeCollection(entity.SelectMany(record => record.Attributes).GroupBy(column => column.Key, column => column.Value)
+                    .Select(column => Column(column.Key, column.FirstOrDefault(value => value != null))));
+                Context.InitializeMetadata(metadata);
+            }
+        }
+
+        private static AttributeMetadata Column(string name, object value)
+        {
+            AttributeMetadata column = value switch
+            {
+                DateTime _ => new DateTimeAttributeMetadata(),
+                int _ => new IntegerAttributeMetadata(),
+                EntityReference _ => new LookupAttributeMetadata(),
+                Guid _ => new UniqueIdentifierAttributeMetadata(),
+                _ => new StringAttributeMetadata()
+            };
+            column.LogicalName = name;
+            return column;
         }
 
         /// <summary>
