@@ -176,18 +176,18 @@ namespace PowerMarketingAutomation.Tests
                 var id = Guid.NewGuid();
                 return new Entity("activitypointer", id) { ["activityid"] = id, ["regardingobjectid"] = regarding };
             }
-            Entity Party(Entity step, bool deleted) => new Entity("activityparty", Guid.NewGuid())
+            Entity Party(Entity step, bool deleted, int daysBefore = 0) => new Entity("activityparty", Guid.NewGuid())
             {
                 ["activityid"] = new EntityReference("activitypointer", step.Id),
                 ["ispartydeleted"] = deleted,
                 ["partyid"] = new EntityReference("contact", Guid.NewGuid()),
-                ["overriddencreatedon"] = day
+                ["overriddencreatedon"] = day.AddDays(-daysBefore)
             };
             var first = Step(campaign);
             var second = Step(campaign);
             var other = Step(new EntityReference("campaign", Guid.NewGuid()));
             var organization = new FakeOrganization(first, second, other,
-                Party(first, true), Party(first, true), Party(first, false), Party(second, false), Party(other, true));
+                Party(first, true), Party(first, true, 1), Party(first, false), Party(second, false), Party(other, true));
 
             var report = (Dictionary<Guid, StepReport>)Call("GetReportData", campaign.Id, organization.Service);
 

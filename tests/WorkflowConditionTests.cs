@@ -68,7 +68,7 @@ namespace PowerMarketingAutomation.Tests
             yield return Case<PowerSurveySubmit>("{\"PowerSurveySubmitCheck\"{\"SurveyName\":\"Feedback\",\"Operator\":\"eq\",\"SubmittedInTheLast\":2,\"Unit\":\"days\"}",
                 new[] { surveySubmitted, survey }, new[] { With(surveySubmitted, "createdon", Old), survey });
 
-            var sms = new Entity("mara_sentsms", Contact.Id) { ["mara_name"] = "Reply", ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_sentdatetime"] = Recent };
+            var sms = new Entity("mara_sentsms", Guid.NewGuid()) { ["mara_name"] = "Reply", ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_sentdatetime"] = Recent };
             yield return Case<PowerSMSMessageReceived>("{\"PowerSMSMessageReceivedCheck\"{\"ReceivedInTheLast\":2,\"Unit\":\"days\"}",
                 new[] { sms }, new[] { With(sms, "createdon", Old) });
 

@@ -57,7 +57,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                                                   <attribute name=""mara_sentdatetime"" />
                                                                   <order attribute=""mara_name"" descending=""false"" />
                                                                   <filter type=""and"">
-                                                                    <condition attribute=""mara_sentsmsid"" operator=""eq"" value=""{0}"" />
+                                                                    <condition attribute=""mara_contact"" operator=""eq"" value=""{0}"" />
                                                                     <condition attribute=""createdon"" operator=""on-or-after"" value=""{1}"" />                                                                   
                                                                   </filter>
                                                                 </entity>

@@ -356,11 +356,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                 } else {
                     if(activeState == 1)
                     {
-                        stepReport.ActiveUsers = totalCount;
+                        stepReport.ActiveUsers += totalCount;
                     }
                     else
                     {
-                        stepReport.InactiveUsers = totalCount;
+                        stepReport.InactiveUsers += totalCount;
                     }
                     stepReports[activeId] = stepReport;
                 }
