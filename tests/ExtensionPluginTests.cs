@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using FakeXrmEasy.Abstractions;
 using Microsoft.Xrm.Sdk;
@@ -109,7 +110,17 @@ namespace PowerMarketingAutomation.Tests
             string Page(int number, int size) => Run(organization, "GetAutomationCampaign",
                 "{\"NurtureCampaignID\":\"" + campaignId + "\",\"CurrentUserID\":\"" + Guid.NewGuid() + "\",\"PageNumber\":" + number + ",\"PageSize\":" + size + "}");
 
-            var json = Page(1, 10);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            string json;
+            try
+            {
+                json = Page(1, 10);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Contains("\"entityCollection\":[{\"CreatedOn\":\"05\\/20\\/2026 08:00 AM\",\"EntityID\":\"" + laterFlyer["msdyncrm_salesacceleratorstepid"]
                 + "\",\"EntityName\":\"campaignactivity\",\"FullName\":\"Flyer\",\"Name\":\"Flyer\",\"StepType\":\"Action\"},{\"CreatedOn\":\"05\\/15\\/2026 08:00 AM\"", json);
@@ -123,6 +134,9 @@ namespace PowerMarketingAutomation.Tests
             Assert.DoesNotContain("Local", json);
             json = Page(2, 2);
             Assert.Contains("\"entityCollection\":[{\"CreatedOn\":\"05\\/01\\/2026 08:00 AM\",\"EntityID\":\"" + campaignId + "\",\"EntityName\":\"localmarketingcampaign\",\"FullName\":\"Local\"", json);
+            Assert.Contains("\"TotalRecords\":3", json);
+            json = Page(3, 2);
+            Assert.Contains("\"entityCollection\":[]", json);
             Assert.Contains("\"TotalRecords\":3", json);
         }
 
@@ -147,6 +161,7 @@ namespace PowerMarketingAutomation.Tests
             var config = "<config><powerPackName>Power Marketing Automation</powerPackName><entityName>yas_configuration</entityName>"
                 + "<nameField>yas_name</nameField><valueField>yas_value</valueField><cleanupExtensionMessage>PowerPackCleanup</cleanupExtensionMessage></config>";
             var validator = new SolutionComponentValidator(config, null);
+            var noRecordValidator = new SolutionComponentValidator(config.Replace(">PowerPackCleanup<", ">OtherPackCleanup<"), null);
 
             var run = Record.Exception(() => organization.ExecutePlugin(validator, "Uninstall", new ParameterCollection()));
 
@@ -154,6 +169,7 @@ namespace PowerMarketingAutomation.Tests
                 Assert.Contains("Power Marketing Automation cannot be uninstalled", Assert.IsType<InvalidPluginExecutionException>(run).Message);
             else
                 Assert.Null(run);
+            Assert.Null(Record.Exception(() => organization.ExecutePlugin(noRecordValidator, "Uninstall", new ParameterCollection())));
         }
     }
 }

@@ -2,6 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel;
+using FakeXrmEasy;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using PowerMarketingAutomation.Host;
@@ -140,6 +147,7 @@ namespace PowerMarketingAutomation.Tests
             var list = new Entity("list", Guid.NewGuid());
             var members = contacts.Select(c => new Entity("listmember", Guid.NewGuid()) { ["listid"] = list.ToEntityReference(), ["entityid"] = c.ToEntityReference() });
             var organization = new FakeOrganization(new[] { campaign, account, list }.Concat(contacts).Concat(members).ToArray());
+            ((XrmFakedContext)organization.Context).MaxRetrieveCount = 2;
 
             Call("CreateAdItem", campaign.Id, stepId, "account", account.Id, organization.Service, "list info", "Fabrikam");
             var listMembers = (EntityCollection)Call("GetMarketingListMember", list.Id, "117520001", organization.Service);
@@ -151,6 +159,16 @@ namespace PowerMarketingAutomation.Tests
             Assert.All(parties, p => Assert.Equal(campaign.Id, p.GetAttributeValue<EntityReference>("campaign").Id));
             Assert.Equal("Fabrikam|list info", parties.Single(p => p.Contains("accounttemplateid"))["name"]);
             Assert.Equal(contacts.Select(c => c.Id).OrderBy(g => g), parties.Where(p => p.Contains("contacttemplateid")).Select(p => p.GetAttributeValue<EntityReference>("contacttemplateid").Id).OrderBy(g => g));
+
+            var deleted = new Entity("contact", Guid.NewGuid());
+            var refusing = MiddlewareBuilder.New()
+                .Use(next => (context, request) => request is CreateRequest create && create.Target.GetAttributeValue<EntityReference>("contacttemplateid")?.Id == deleted.Id
+                    ? throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault(), "contact " + deleted.Id + " does not exist")
+                    : next(context, request))
+                .AddCrud().AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly).UseCrud().UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5).Build();
+            var ex = Assert.Throws<Exception>(() => Call("CreateActivitiesForMarketingList", refusing.GetOrganizationService(), 2, new EntityCollection(new List<Entity> { contacts[0], deleted }), campaign.Id, stepId, "list info"));
+            Assert.Contains(deleted.Id.ToString(), ex.Message);
         }
 
         [Fact]

@@ -36,6 +36,8 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
             var ec = service.RetrieveMultiple(qe);
 
             var cleanupExtensionEntity = ec.Entities.FirstOrDefault();
+            if (cleanupExtensionEntity == null)
+                return false;
             var cleanupExtensionValue = cleanupExtensionEntity.GetAttributeValue<string>(_valueField);
 
             var response = DeserializeJson<ComponentValidationResponse>(cleanupExtensionValue);

@@ -6,11 +6,11 @@ namespace TelriNia.Xrm.Common.SolutionCleanup
 {
     public class SolutionComponentValidator : IPlugin
     {
-        private static string unsecureConfig;
+        private string unsecureConfig;
 
         public SolutionComponentValidator(string unsecureConfig, string secureConfig)
         {
-            SolutionComponentValidator.unsecureConfig = unsecureConfig;
+            this.unsecureConfig = unsecureConfig;
         }
 
         public void Execute(IServiceProvider serviceProvider)

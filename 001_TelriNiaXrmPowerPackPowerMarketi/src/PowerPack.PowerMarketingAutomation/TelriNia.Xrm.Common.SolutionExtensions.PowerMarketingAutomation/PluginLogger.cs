@@ -7,12 +7,13 @@ namespace TelriNia.Xrm.Common
 {
     public class PluginLogger
     {
-        private static volatile PluginLogger _instance;
+        [ThreadStatic] private static PluginLogger _instance;
         private IOrganizationService _service;
         private ITracingService _tracingService;
 
         // Logging configuration
         private PluginLoggerConfig _config;
+        private string _logPluginName;
 
         // Log levels
         private bool _isInfoEnabled;
@@ -23,32 +24,19 @@ namespace TelriNia.Xrm.Common
         {
             if (string.IsNullOrWhiteSpace(config.LogPluginName))
             {
-                config.LogPluginName = "";
+                _logPluginName = "";
             }
             else
             {
-                config.LogPluginName += " - ";
+                _logPluginName = config.LogPluginName + " - ";
             }
 
             _config = config;
         }
 
-        private static object _syncLock = new object();
-
         public static PluginLogger CreateInstance(PluginLoggerConfig config, IOrganizationService service, ITracingService tracingService)
         {
-            if (_instance == null)
-            {
-                lock (_syncLock)
-                {
-                    if (_instance == null)
-                    {
-                        _instance = new PluginLogger(config);
-                    }
-                }
-            }
-
-
+            _instance = new PluginLogger(config);
             _instance._service = service;
             _instance._tracingService = tracingService;
 
@@ -93,7 +81,7 @@ namespace TelriNia.Xrm.Common
         {
             if (_isInfoEnabled)
             {
-                this.LogToDataverse("INFO", message);
+                this.LogToDataverse("INFO", "{0}", message);
             }
         }
 
@@ -101,7 +89,7 @@ namespace TelriNia.Xrm.Common
         {
             if (_isWarnEnabled)
             {
-                this.LogToDataverse("WARN", message);
+                this.LogToDataverse("WARN", "{0}", message);
             }
         }
 
@@ -109,7 +97,7 @@ namespace TelriNia.Xrm.Common
         {
             if (_isErrorEnabled)
             {
-                this.LogToDataverse("ERROR", message);
+                this.LogToDataverse("ERROR", "{0}", message);
             }
         }
 
@@ -182,7 +170,7 @@ namespace TelriNia.Xrm.Common
             {
 
                 Entity entity = new Entity(_config.LogEntityName);
-                entity[_config.LogPrimaryAttributeName] = _config.LogPluginName + DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
+                entity[_config.LogPrimaryAttributeName] = _logPluginName + DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
                 entity[_config.LogLevelAttributeName] = level;
                 entity[_config.LogMessageAttributeName] = string.Format(format, args);
                 _service.Create(entity);
@@ -208,7 +196,7 @@ namespace TelriNia.Xrm.Common
                 message += "\n\tCode: " + orgEx.Detail.ErrorCode;
                 message += "\n\tMessage: " + orgEx.Detail.Message;
                 message += "\n\tTrace: " + orgEx.Detail.TraceText;
-                message += "\n\tInner Fault: " + (null == orgEx.Detail.InnerFault ? "No Inner Fault" : orgEx.Detail.InnerFault.Message + "\n\tTrace: " + orgEx.Detail.TraceText);
+                message += "\n\tInner Fault: " + (null == orgEx.Detail.InnerFault ? "No Inner Fault" : orgEx.Detail.InnerFault.Message + "\n\tTrace: " + orgEx.Detail.InnerFault.TraceText);
             }
             else if (e.GetType().Equals(typeof(TimeoutException)))
             {

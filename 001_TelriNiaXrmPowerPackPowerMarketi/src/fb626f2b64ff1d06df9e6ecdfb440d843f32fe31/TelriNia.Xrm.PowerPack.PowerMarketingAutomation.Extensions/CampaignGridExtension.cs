@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
@@ -64,11 +65,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
             GetActiveLocalMarketingCampaigns(svc);
             var offset = 0;
             if (this.passedDetail.PageNumber > 1) offset = (this.passedDetail.PageNumber - 1) * this.passedDetail.PageSize;
-            this.entityCollection = this.entityCollection.OrderByDescending(x => Convert.ToDateTime(x.CreatedOn)).ToList();
+            this.entityCollection = this.entityCollection.OrderByDescending(x => DateTime.ParseExact(x.CreatedOn, "MM/dd/yyyy hh:mm tt", CultureInfo.InvariantCulture)).ToList();
             this.passedDetail.MoreRecords = this.entityCollection.Count > offset + this.passedDetail.PageSize;
             this.passedDetail.TotalRecords = this.entityCollection.Count;
             if (this.entityCollection.Count > offset + this.passedDetail.PageSize) this.entityCollection = this.entityCollection.GetRange(offset, this.passedDetail.PageSize);
-            else this.entityCollection = this.entityCollection.GetRange(offset, this.entityCollection.Count - offset);
+            else this.entityCollection = this.entityCollection.Skip(offset).ToList();
             return ToJSONString();
         }
 
@@ -135,7 +136,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
 
                 bool success = DateTime.TryParse(action.Attributes["createdon"].ToString(), out dtCreate);
 
-                record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt");
+                record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt", CultureInfo.InvariantCulture);
 
                 entityCollection.Add(record);
             }
@@ -188,7 +189,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
 
                 bool success = DateTime.TryParse(localCampaign.Attributes["createdon"].ToString(), out dtCreate);
 
-                record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt");
+                record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt", CultureInfo.InvariantCulture);
 
                 entityCollection.Add(record);
             }
@@ -260,7 +261,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
             catch (Exception ex)
             {
                 var errMsg = @"TelriNia.Xrm.API.MarketindAutomationAPIs.GetUserTimeZone(internal helper method to fetch current user timezone code info from crm timezonedefinition entity ) error: " + ex.Message;
-                throw new Exception(errMsg);
+                throw new Exception(errMsg, ex);
             }
             return tz;
         }

@@ -389,7 +389,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             memberQuery.ColumnSet = new ColumnSet("donotphone", "donotemail");
             memberQuery.LinkEntities.Add(new LinkEntity(entityType, "listmember", marketingListMemberEntityType, "entityid", JoinOperator.Inner));
             memberQuery.LinkEntities[0].LinkCriteria.AddCondition(new ConditionExpression("listid", ConditionOperator.Equal, marketingListId));
+            memberQuery.PageInfo.PageNumber = 1;
             listMembers = svc.RetrieveMultiple(memberQuery);
+            EntityCollection page = listMembers;
+            while (page.MoreRecords)
+            {
+                memberQuery.PageInfo.PageNumber++;
+                memberQuery.PageInfo.PagingCookie = page.PagingCookie;
+                page = svc.RetrieveMultiple(memberQuery);
+                listMembers.Entities.AddRange(page.Entities);
+            }
             return listMembers;
         }
         private void CreateActivitiesForMarketingList(IOrganizationService svc, int batchSize, EntityCollection allListMembers, Guid campaignGuid, Guid stepId, string campaignId)
@@ -397,11 +406,16 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
             try
             {
+                string faults = "";
                 for(List<Entity> entityList = allListMembers.Entities.ToList(); entityList.Count > 0; entityList = entityList.Skip(batchSize).ToList())
                 {
                     var entitytMembers = entityList.Take(batchSize).ToList();
                     ExecuteMultipleResponse response = CreateActivityBatch(svc, entitytMembers, campaignGuid, stepId, campaignId);
+                    foreach (var item in response.Responses.Where(r => r.Fault != null))
+                        faults = faults + item.Fault.Message + " ";
                 }
+                if (faults != "")
+                    throw new Exception(faults);
             }
             catch (Exception ex)
             {
