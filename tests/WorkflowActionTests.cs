@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Extensions;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using PowerMarketingAutomation.Host;
 using Xunit;
@@ -87,13 +89,18 @@ namespace PowerMarketingAutomation.Tests
         [Fact]
         public void SendEmailSendsFromTheOwnerToTheContactWithItsSlugsReplaced()
         {
+            _contact["gendercode"] = new OptionSetValue(2);
             var organization = new FakeOrganization(_contact, _user);
+            var gender = new PicklistAttributeMetadata { LogicalName = "gendercode", OptionSet = new OptionSetMetadata { Options = { new OptionMetadata(new Label(new LocalizedLabel("Female", 1033), new LocalizedLabel[0]), 2) } } };
+            var contact = new EntityMetadata { LogicalName = "contact" };
+            contact.SetAttributeCollection(new AttributeMetadata[] { gender });
+            organization.Context.InitializeMetadata(contact);
 
-            var result = Model<SendEmail>("{\"PowerEmailSend\"{\"Subject\":\"Hi\",\"Body\":\"Hello [%firstname%]\",\"TrackEmail\":true}").Execute(organization.Service, _contact.ToEntityReference());
+            var result = Model<SendEmail>("{\"PowerEmailSend\"{\"Subject\":\"Hi\",\"Body\":\"Hello [%firstname%] ([%GenderCode%])\",\"TrackEmail\":true}").Execute(organization.Service, _contact.ToEntityReference());
 
             Assert.True(result);
             var email = All(organization, "email").Single();
-            Assert.Equal("Hello Ada", email["description"]);
+            Assert.Equal("Hello Ada (Female)", email["description"]);
             Assert.Equal(true, email["pops_campaignemailsent"]);
             Assert.Equal(_user.Id, email.GetAttributeValue<EntityCollection>("from").Entities[0].GetAttributeValue<EntityReference>("partyid").Id);
             Assert.Equal(_contact.Id, email.GetAttributeValue<EntityCollection>("to").Entities[0].GetAttributeValue<EntityReference>("partyid").Id);
@@ -118,6 +125,7 @@ namespace PowerMarketingAutomation.Tests
             Assert.Equal("+15550109999", call["phonenumber"]);
             Assert.Equal("Hi Ada", call["subject"]);
             Assert.Equal(1, call.GetAttributeValue<OptionSetValue>("statecode").Value);
+            Assert.Equal(2, call.GetAttributeValue<OptionSetValue>("statuscode").Value);
         }
 
         [Fact]
@@ -130,10 +138,10 @@ namespace PowerMarketingAutomation.Tests
 
             var task = All(organization, "task").Single();
             Assert.Equal("About Ada", task["description"]);
-            Assert.Equal(1, task.GetAttributeValue<OptionSetValue>("prioritycode").Value);
+            Assert.Equal(2, task.GetAttributeValue<OptionSetValue>("prioritycode").Value);
             Assert.Equal(_user.Id, task.GetAttributeValue<EntityReference>("ownerid").Id);
             var call = All(organization, "phonecall").Single();
-            Assert.Equal(2, call.GetAttributeValue<OptionSetValue>("prioritycode").Value);
+            Assert.Equal(0, call.GetAttributeValue<OptionSetValue>("prioritycode").Value);
             Assert.Equal(_user.Id, call.GetAttributeValue<EntityReference>("ownerid").Id);
             Assert.Throws<ArgumentNullException>(() => Model<CreateNewTask>("{\"PowerCreateTaskAction\"{\"Subject\":\"\"}").Execute(organization.Service, _contact.ToEntityReference()));
         }
@@ -177,7 +185,8 @@ namespace PowerMarketingAutomation.Tests
             var organization = new FakeOrganization(_contact, forContacts, forLeads);
 
             Assert.True(Model<RunWorkflow>("{\"PowerWorkflowAction\"{\"WorkflowId\":\"" + forContacts.Id + "\"}").Execute(organization.Service, _contact.ToEntityReference()));
-            Assert.Throws<InvalidOperationException>(() => Model<RunWorkflow>("{\"PowerWorkflowAction\"{\"WorkflowId\":\"" + forLeads.Id + "\"}").Execute(organization.Service, _contact.ToEntityReference()));
+            var ex = Assert.Throws<InvalidOperationException>(() => Model<RunWorkflow>("{\"PowerWorkflowAction\"{\"WorkflowId\":\"" + forLeads.Id + "\"}").Execute(organization.Service, _contact.ToEntityReference()));
+            Assert.Contains("Entity GUID undefined!", ex.Message);
 
             var run = All(organization, "asyncoperation").Single();
             Assert.Equal(forContacts.Id, run.GetAttributeValue<EntityReference>("workflowactivationid").Id);
@@ -247,6 +256,7 @@ namespace PowerMarketingAutomation.Tests
             var email = All(organization, "email").Single();
             Assert.Equal("Ada is in", email["description"]);
             Assert.Equal(team.Id, email.GetAttributeValue<EntityCollection>("to").Entities[0].GetAttributeValue<EntityReference>("partyid").Id);
+            Assert.Equal("activityparty", email.GetAttributeValue<EntityCollection>("to").Entities[0].LogicalName);
         }
 
         [Fact]
@@ -263,7 +273,7 @@ namespace PowerMarketingAutomation.Tests
 
         [Theory]
         [InlineData("contact", "contactid")]
-        [InlineData("lead", "campaignitemid")]
+        [InlineData("lead", "leadid")]
         public void JumpToCampaignQueuesTheMemberOnTheCampaignsStep(string entityName, string attribute)
         {
             var regarding = new EntityReference(entityName, Guid.NewGuid());

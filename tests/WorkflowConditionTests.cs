@@ -7,6 +7,9 @@ using Xunit;
 using workflow::TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models;
 using workflow::TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Conditions;
 
+// A test below moves the process's time zone: no other test runs beside it
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PowerMarketingAutomation.Tests
 {
     /// <summary>
@@ -19,6 +22,8 @@ namespace PowerMarketingAutomation.Tests
         private static readonly EntityReference OtherContact = new EntityReference("contact", Guid.NewGuid());
         private static readonly DateTime Recent = DateTime.UtcNow.AddHours(-1);
         private static readonly DateTime Old = DateTime.UtcNow.AddDays(-5);
+        private static readonly DateTime JustNow = DateTime.UtcNow.AddMinutes(-1);
+        private static readonly DateTime HalfAnHourAgo = DateTime.UtcNow.AddMinutes(-31);
 
         public static IEnumerable<object[]> Conditions()
         {
@@ -62,15 +67,17 @@ namespace PowerMarketingAutomation.Tests
             var formSubmitted = new Entity("mara_powerformsubmitted", Guid.NewGuid()) { ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_powerform"] = form.ToEntityReference() };
             yield return Case<PowerWebFormSubmit>("{\"PowerWebFormSubmitCheck\"{\"WebFormName\":\"Sign up\",\"Operator\":\"like\",\"SubmittedInTheLast\":2,\"Unit\":\"days\"}",
                 new[] { formSubmitted, form }, new[] { With(formSubmitted, "mara_contact", OtherContact), form });
+            yield return Case<PowerWebFormSubmit>("{\"PowerWebFormSubmitCheck\"{\"WebFormName\":\"Sign up\",\"Operator\":\"like\",\"SubmittedInTheLast\":30,\"Unit\":\"minutes\"}",
+                new[] { With(formSubmitted, "createdon", JustNow), form }, new[] { With(formSubmitted, "createdon", HalfAnHourAgo), form });
 
             var survey = new Entity("mara_survey", Guid.NewGuid()) { ["mara_name"] = "Feedback" };
-            var surveySubmitted = new Entity("mara_surveysubmitted", Guid.NewGuid()) { ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_survey"] = survey.ToEntityReference() };
-            yield return Case<PowerSurveySubmit>("{\"PowerSurveySubmitCheck\"{\"SurveyName\":\"Feedback\",\"Operator\":\"eq\",\"SubmittedInTheLast\":2,\"Unit\":\"days\"}",
-                new[] { surveySubmitted, survey }, new[] { With(surveySubmitted, "createdon", Old), survey });
+            var surveySubmitted = new Entity("mara_surveysubmitted", Guid.NewGuid()) { ["createdon"] = JustNow, ["mara_contact"] = Contact, ["mara_survey"] = survey.ToEntityReference() };
+            yield return Case<PowerSurveySubmit>("{\"PowerSurveySubmitCheck\"{\"SurveyName\":\"Feedback\",\"Operator\":\"eq\",\"SubmittedInTheLast\":30,\"Unit\":\"minutes\"}",
+                new[] { surveySubmitted, survey }, new[] { With(surveySubmitted, "createdon", HalfAnHourAgo), survey });
 
-            var sms = new Entity("mara_sentsms", Guid.NewGuid()) { ["mara_name"] = "Reply", ["createdon"] = Recent, ["mara_contact"] = Contact, ["mara_sentdatetime"] = Recent };
-            yield return Case<PowerSMSMessageReceived>("{\"PowerSMSMessageReceivedCheck\"{\"ReceivedInTheLast\":2,\"Unit\":\"days\"}",
-                new[] { sms }, new[] { With(sms, "createdon", Old) });
+            var sms = new Entity("mara_sentsms", Guid.NewGuid()) { ["mara_name"] = "Reply", ["createdon"] = JustNow, ["mara_contact"] = Contact, ["mara_sentdatetime"] = JustNow };
+            yield return Case<PowerSMSMessageReceived>("{\"PowerSMSMessageReceivedCheck\"{\"ReceivedInTheLast\":30,\"Unit\":\"Minutes\"}",
+                new[] { sms }, new[] { With(sms, "createdon", HalfAnHourAgo) });
 
             var connection = new Entity("mara_powerformconnection", Guid.NewGuid());
             var attachment = new Entity("mara_sharedattachment", Guid.NewGuid())
@@ -80,14 +87,25 @@ namespace PowerMarketingAutomation.Tests
             };
             yield return Case<PowerShareAttachmentOpen>("{\"PowerShareAttachmentOpenCheck\"{\"AttachmentName\":\"brochure\",\"Operator\":\"like\",\"OpenedInTheLast\":2,\"Unit\":\"days\"}",
                 new[] { attachment, connection }, new[] { With(attachment, "mara_contactopenedat", null), connection }, form.ToEntityReference());
+            yield return Case<PowerShareAttachmentOpen>("{\"PowerShareAttachmentOpenCheck\"{\"AttachmentName\":\"brochure\",\"Operator\":\"like\",\"OpenedInTheLast\":30,\"Unit\":\"Minutes\"}",
+                new[] { With(attachment, "createdon", JustNow), connection }, new[] { With(attachment, "createdon", HalfAnHourAgo), connection }, form.ToEntityReference());
+            yield return Case<PowerShareAttachmentOpen>("{\"PowerShareAttachmentOpenCheck\"{\"AttachmentName\":\"price\",\"Operator\":\"not like\",\"OpenedInTheLast\":2,\"Unit\":\"Days\"}",
+                new[] { attachment, connection }, new[] { With(attachment, "mara_attachmentname", "price list.pdf"), connection }, form.ToEntityReference());
 
             var visit = new Entity("powerwebtrafficvisit", Guid.NewGuid()) { ["powerwebtrafficvisitpagename"] = "home page", ["createdon"] = Recent };
             var visitor = new Entity("powerwebtrafficvisit_contact", Guid.NewGuid()) { ["powerwebtrafficvisitid"] = visit.Id, ["powerwebtrafficvisit_contactid"] = Contact.Id };
             yield return Case<PowerWebTrafficVisit>("{\"PowerWebTrafficVisitCheck\"{\"PageName\":\"home\",\"Operator\":\"like\",\"VisitedInTheLast\":4,\"Unit\":\"hour\"}",
                 new[] { visitor, visit }, new[] { With(visitor, "powerwebtrafficvisit_contactid", OtherContact.Id), visit });
+            yield return Case<PowerWebTrafficVisit>("{\"PowerWebTrafficVisitCheck\"{\"PageName\":\"home\",\"Operator\":\"like\",\"VisitedInTheLast\":4,\"Unit\":\"hour\"}",
+                new[] { visitor, visit }, new[] { visitor, With(visit, "createdon", Old) });
 
+            var registrations = Guid.NewGuid();
+            var registrant = new Entity("powerzapbasedregistrant", Contact.Id) { ["new_zapevent_contactsid"] = registrations };
+            var expo = new Entity("powerzapbasedevent", Guid.NewGuid()) { ["new_zapevent_contactsid"] = registrations, ["powerzapbasedeventname"] = "Spring Expo" };
             yield return Case<PowerZapEventRegistered>("{\"PowerZapEventRegisteredCheck\"{\"EventName\":\"Expo\",\"Operator\":\"like\"}",
-                new[] { new Entity("powerzapbasedregistrant", Contact.Id) }, new[] { new Entity("powerzapbasedregistrant", OtherContact.Id) });
+                new[] { registrant, expo }, new[] { new Entity("powerzapbasedregistrant", OtherContact.Id) { ["new_zapevent_contactsid"] = registrations }, expo });
+            yield return Case<PowerZapEventRegistered>("{\"PowerZapEventRegisteredCheck\"{\"EventName\":\"Expo\",\"Operator\":\"like\"}",
+                new[] { registrant, expo }, new[] { registrant, With(expo, "powerzapbasedeventname", "Autumn Fair") });
         }
 
         private static Entity With(Entity record, string column, object value)
@@ -116,6 +134,24 @@ namespace PowerMarketingAutomation.Tests
         {
             Assert.True(build().Evaluate(Organization(match), regarding), condition + " with a matching record");
             Assert.False(build().Evaluate(Organization(nearMiss), regarding), condition + " with a near miss");
+        }
+
+        [Fact]
+        public void PowerEmailOpenCountsItsWindowBackFromNowInAnyTimeZone()
+        {
+            var email = new Entity("email", Guid.NewGuid()) { ["subject"] = "Spring offer", ["createdon"] = JustNow, ["regardingobjectid"] = Contact, ["poma_emailopencount"] = 1 };
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.True(WorkflowActionTests.Model<PowerEmailOpen>("{\"PowerEmailOpenCheck\"{\"Subject\":\"Spring\",\"Operator\":\"like\",\"OpenedInTheLast\":30,\"Unit\":\"minutes\"}").Evaluate(Organization(new[] { email }), Contact));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

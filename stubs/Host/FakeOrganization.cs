@@ -3,6 +3,7 @@
 using System;
 using System.Activities;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using FakeXrmEasy.Abstractions;
@@ -26,7 +27,7 @@ namespace PowerMarketingAutomation.Host
         public FakeOrganization(params Entity[] entities)
         {
             Context = MiddlewareBuilder.New()
-                .Use(next => (context, request) => AnswerAliases(request, next(context, request)))
+                .Use(next => (context, request) => AnswerAliases(request, next(context, InUtc(request))))
                 .AddCrud()
                 .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly)
                 .AddFakeMessageExecutors(typeof(FakeOrganization).Assembly)
@@ -131,6 +132,24 @@ namespace PowerMarketingAutomation.Host
                 }
             }
             return response;
+        }
+
+        /// <summary>
+        /// Reads each date of a fetch's conditions that is marked as UTC as UTC, the way Dataverse reads it (FakeXrmEasy
+        /// reads it as the machine's local time)
+        /// </summary>
+        private static OrganizationRequest InUtc(OrganizationRequest request)
+        {
+            if (!(request is RetrieveMultipleRequest retrieve) || !(retrieve.Query is FetchExpression fetch))
+                return request;
+            var document = XDocument.Parse(fetch.Query);
+            foreach (var value in document.Descendants("condition").Attributes("value"))
+            {
+                if (value.Value.EndsWith("Z") && DateTime.TryParse(value.Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var date))
+                    value.Value = date.ToString("s");
+            }
+            fetch.Query = document.ToString();
+            return request;
         }
 
         private class WorkflowContext : XrmFakedPluginExecutionContext, IWorkflowContext

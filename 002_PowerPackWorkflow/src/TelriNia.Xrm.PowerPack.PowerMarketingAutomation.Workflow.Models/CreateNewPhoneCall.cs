@@ -91,7 +91,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
         {
             switch (priorityName)
             {
-                case "Low":
+                case "High":
                     return 2;
                 case "Normal":
                     return 1;

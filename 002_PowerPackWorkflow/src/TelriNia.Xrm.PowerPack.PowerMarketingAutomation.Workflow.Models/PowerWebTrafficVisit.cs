@@ -113,6 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                                 </link-entity> 
                                                 <filter> 
                                                 <condition attribute='powerwebtrafficvisitpagename' operator='{3}' value='{4}' /> 
+                                                <condition attribute='createdon' operator='gt' value='{0}' /> 
                                                 </filter> 
                                                 </entity> 
                                                 </fetch>", timeSpan.ToString("s"), typeOfEntity, regardingEntity.Id, SecurityElement.Escape(oper), SecurityElement.Escape(pageName));

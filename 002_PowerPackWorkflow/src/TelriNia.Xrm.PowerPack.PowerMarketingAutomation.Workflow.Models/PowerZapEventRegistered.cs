@@ -58,7 +58,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                 var sFetchXml = string.Format(@"<fetch distinct='false' mapping='logical' output-format='xml-platform' version='1.0'>
                                                 <entity name='powerzapbasedregistrant'> 
                                                  <attribute name='powerzapbasedregistrantid' /> 
-                                                    <link-entity name='powerzapbasedevent' from='new_zapevent_contactsid' to='new_zapevent_contactsid' alias='ac' link-type='outer'>
+                                                    <link-entity name='powerzapbasedevent' from='new_zapevent_contactsid' to='new_zapevent_contactsid' alias='ac' link-type='inner'>
                                                      <filter type='and'>
                                                         <condition attribute='powerzapbasedeventname' operator='{1}' value='{2}' />
                                                         </filter>

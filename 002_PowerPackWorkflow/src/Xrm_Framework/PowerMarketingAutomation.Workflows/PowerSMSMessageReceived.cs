@@ -58,10 +58,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                                                   <order attribute=""mara_name"" descending=""false"" />
                                                                   <filter type=""and"">
                                                                     <condition attribute=""mara_contact"" operator=""eq"" value=""{0}"" />
-                                                                    <condition attribute=""createdon"" operator=""on-or-after"" value=""{1}"" />                                                                   
+                                                                    <condition attribute=""createdon"" operator=""ge"" value=""{1}"" />                                                                   
                                                                   </filter>
                                                                 </entity>
-                                                            </fetch>", regardingEntity.Id, cDate.ToString("d"));
+                                                            </fetch>", regardingEntity.Id, cDate.ToString("s"));
 
                 var opened = service.RetrieveMultiple(new FetchExpression(fetchXml));
 

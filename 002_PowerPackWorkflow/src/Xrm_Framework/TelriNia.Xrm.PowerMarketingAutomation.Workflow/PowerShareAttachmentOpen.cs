@@ -89,7 +89,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                         cDate = DateTime.Now.AddDays(doesContainValue*-1);
                 }
 
-                if (operatorValue.Equals("Like", StringComparison.InvariantCultureIgnoreCase))
+                if (operatorValue.Equals("not Like", StringComparison.InvariantCultureIgnoreCase))
+                    operatorValue = "not-like";
+
+                if (operatorValue.Equals("Like", StringComparison.InvariantCultureIgnoreCase) || operatorValue.Equals("not-like", StringComparison.InvariantCultureIgnoreCase))
                     attachmentName = "%" + attachmentName + "%";
 
                 var fetchXml =
@@ -98,7 +101,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                         <attribute name=""mara_sharedattachmentid"" />
                                         <filter type=""and"">
                                           <filter type=""and"">
-                                            <condition attribute=""createdon"" operator=""on-or-after"" value=""{0}"" />
+                                            <condition attribute=""createdon"" operator=""ge"" value=""{0}"" />
                                             <condition attribute=""mara_shareduniqueidentifier"" operator=""eq"" value=""{4}"" />
                                             <condition attribute=""mara_attachmentname"" operator=""{1}"" value=""{2}"" />
                                           </filter>
@@ -110,7 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                           <attribute name=""{3}id"" />
                                         </link-entity>
                                       </entity>
-                                    </fetch>", cDate.ToString("d"), SecurityElement.Escape(operatorValue), SecurityElement.Escape(attachmentName), attachmentType, regardingEntity.Id);
+                                    </fetch>", cDate.ToString("s"), SecurityElement.Escape(operatorValue), SecurityElement.Escape(attachmentName), attachmentType, regardingEntity.Id);
 
                 var opened = service.RetrieveMultiple(new FetchExpression(fetchXml));
 

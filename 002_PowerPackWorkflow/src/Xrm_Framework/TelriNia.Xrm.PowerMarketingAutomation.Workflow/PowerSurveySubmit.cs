@@ -88,7 +88,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                           </filter>
                                         </link-entity>
                                       </entity>
-                                    </fetch>", cDate.ToString("d"), regardingEntity.Id, SecurityElement.Escape(operatorValue), SecurityElement.Escape(surveyName));
+                                    </fetch>", cDate.ToString("s"), regardingEntity.Id, SecurityElement.Escape(operatorValue), SecurityElement.Escape(surveyName));
 
                 var opened = service.RetrieveMultiple(new FetchExpression(fetchXml));
                 if (opened.Entities.Count > 0)

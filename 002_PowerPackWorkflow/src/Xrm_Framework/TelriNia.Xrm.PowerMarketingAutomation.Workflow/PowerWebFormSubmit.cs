@@ -88,7 +88,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                                           </filter>
                                         </link-entity>
                                       </entity>
-                                    </fetch>", cDate.ToString("d"), regardingEntity.Id, SecurityElement.Escape(operatorValue), SecurityElement.Escape(webFormName));
+                                    </fetch>", cDate.ToString("s"), regardingEntity.Id, SecurityElement.Escape(operatorValue), SecurityElement.Escape(webFormName));
 
                 var opened = service.RetrieveMultiple(new FetchExpression(fetchXml));
                 return opened.Entities.Count > 0;

@@ -87,7 +87,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 {
                     EntityMoniker = new EntityReference("phonecall", smsId),
                     State = new OptionSetValue(1),
-                    Status = new OptionSetValue(0)
+                    Status = new OptionSetValue(2)
                 };
 
                 service.Execute(smsUpdate);

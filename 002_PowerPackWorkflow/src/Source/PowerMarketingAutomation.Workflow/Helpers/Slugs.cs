@@ -47,7 +47,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers
                             if (s == "Microsoft.Xrm.Sdk.EntityReference")
                                 Body = Body.Replace("[%" + slugName + "%]", ((EntityReference)regardingEntity.Attributes[slugValue.ToLower()]).Name);
                             else if (s == "Microsoft.Xrm.Sdk.OptionSetValue")
-                                Body = Body.Replace("[%" + slugName + "%]", GetOptionSetValueLabel(regardingEntity.LogicalName, slugName, ((OptionSetValue)regardingEntity.Attributes[slugValue.ToLower()]).Value, service));
+                                Body = Body.Replace("[%" + slugName + "%]", GetOptionSetValueLabel(regardingEntity.LogicalName, slugValue.ToLower(), ((OptionSetValue)regardingEntity.Attributes[slugValue.ToLower()]).Value, service));
                             else if (s == "Microsoft.Xrm.Sdk.Money")
                                 Body = Body.Replace("[%" + slugName + "%]", ((Microsoft.Xrm.Sdk.Money)regardingEntity.Attributes[slugValue.ToLower()]).Value.ToString("F2"));
                             else if (s == "System.Int32")

@@ -73,7 +73,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
 
                 if (operatorValue.Equals(@"like", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    surveyQuestion = "%" + surveyQuestion + "%";
+                    surveyValue = "%" + surveyValue + "%";
                 }
 
                 var fetch = string.Format(@"
@@ -89,8 +89,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                         </link-entity>
                     <link-entity name='msdyncrm_surveyquestionresponse' from='msdyncrm_surveyresponse' to='msdyncrm_surveyresponseid' >
                         <filter>
-                            <condition attribute='msdyncrm_questionname' operator='eq' value='{2}' />
-                            <condition attribute='msdyncrm_value' operator='{1}' value='{3}' />
+                            <condition attribute='msdyncrm_questionname' operator='eq' value='{3}' />
+                            <condition attribute='msdyncrm_value' operator='{1}' value='{4}' />
                         </filter>
                     </link-entity>
                 </entity>

@@ -62,7 +62,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                 if (string.IsNullOrWhiteSpace(WebFormName))
                     throw new ArgumentNullException(nameof(webFormName), Resources.thisLocalizedStringParameterIsRequired);
 
-                if (string.IsNullOrWhiteSpace(webFormName))
+                if (string.IsNullOrWhiteSpace(webFormFieldName))
                     throw new ArgumentNullException(nameof(webFormFieldName), Resources.thisLocalizedStringParameterIsRequired);
 
                 if (string.IsNullOrWhiteSpace(operatorValue))
@@ -73,7 +73,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
 
                 if (operatorValue.Equals(@"like", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    webFormFieldName = "%" + webFormFieldName + "%";
+                    fieldValue = "%" + fieldValue + "%";
                 }
 
                 var fetch = string.Format(@"
@@ -90,8 +90,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                     <attribute name='msdyncrm_fieldvalue' />
                     <attribute name='msdyncrm_fieldname' />
                     <filter>
-                    <condition attribute='msdyncrm_fieldname' operator='eq' value='{2}' />
-                    <condition attribute='msdyncrm_fieldvalue' operator='{1}' value='{3}' />
+                    <condition attribute='msdyncrm_fieldname' operator='eq' value='{3}' />
+                    <condition attribute='msdyncrm_fieldvalue' operator='{1}' value='{4}' />
                     </filter>
                 </link-entity>
                 </entity>

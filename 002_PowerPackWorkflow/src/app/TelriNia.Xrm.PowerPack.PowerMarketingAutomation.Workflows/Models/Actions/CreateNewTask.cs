@@ -46,7 +46,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+                throw new InvalidOperationException(string.Format("ERROR: {0}", ex));
             }
         }
 
@@ -54,11 +54,11 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
         {
             switch (prioritystring)
             {
-                case "Low":
+                case "High":
                 {
                         return 2;
                     }
-                case "High":
+                case "Normal":
                 {
                         return 1;
                     }

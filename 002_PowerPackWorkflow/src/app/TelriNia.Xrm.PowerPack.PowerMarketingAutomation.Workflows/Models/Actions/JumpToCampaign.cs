@@ -28,7 +28,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 Entity task = new Entity("bulkoperation");
 
                 if (regarding.LogicalName == "lead")
-                    task["campaignitemid"] = regarding;
+                    task["leadid"] = regarding;
                 else if (regarding.LogicalName == "contact")
                     task["contactid"] = regarding;
 
@@ -40,7 +40,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+                throw new InvalidOperationException(string.Format("ERROR: {0}", ex));
             }
         }
     }

@@ -37,7 +37,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 var ownedBy = result.GetAttributeValue<EntityReference>("ownerid");
                 Body = SlugsHelper.ReplaceSlugs(result, Body, service);
 
-                var letter = new Entity("letter");
+                var letter = new Entity("activityparty");
                 if (ownedBy.LogicalName == "systemuser")
                 {
                     Message = "Can not send notification when owner is user.";
@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 var to = new EntityCollection();
                 to.Entities.Add(letter);
 
-                var letter2 = new Entity("letter");
+                var letter2 = new Entity("activityparty");
                 letter2["partyid"] = ownedBy;
 
                 var bcc = new EntityCollection();
@@ -78,7 +78,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+                throw new InvalidOperationException(string.Format("ERROR: {0}", ex));
             }
         }
 

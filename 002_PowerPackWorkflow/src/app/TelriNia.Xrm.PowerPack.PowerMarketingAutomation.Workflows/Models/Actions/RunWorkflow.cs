@@ -53,7 +53,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(string.Format("ERROR: ", ex));
+                throw new InvalidOperationException(string.Format("ERROR: {0}", ex));
             }
         }
     }

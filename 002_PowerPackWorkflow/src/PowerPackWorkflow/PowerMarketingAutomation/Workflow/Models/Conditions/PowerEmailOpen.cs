@@ -62,15 +62,15 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Condit
                 {
                     if (temp_unit.Equals(Resources.Resources.wait_step_minute, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        after = DateTime.Now.AddMinutes(temp_openedInTheLast * -1);
+                        after = DateTime.UtcNow.AddMinutes(temp_openedInTheLast * -1);
                     }
                     else if (temp_unit.Equals(Resources.Resources.wait_step_hour, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        after = DateTime.Now.AddHours(temp_openedInTheLast * -1);
+                        after = DateTime.UtcNow.AddHours(temp_openedInTheLast * -1);
                     }
                     else if (temp_unit.Equals(Resources.Resources.wait_step_day, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        after = DateTime.Now.AddDays(temp_openedInTheLast * -1);
+                        after = DateTime.UtcNow.AddDays(temp_openedInTheLast * -1);
                     }
                 }
 
