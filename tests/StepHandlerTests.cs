@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.ServiceModel;
 using FakeXrmEasy;
-using FakeXrmEasy.Abstractions.Enums;
-using FakeXrmEasy.Middleware;
-using FakeXrmEasy.Middleware.Crud;
-using FakeXrmEasy.Middleware.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
@@ -161,13 +156,12 @@ namespace PowerMarketingAutomation.Tests
             Assert.Equal(contacts.Select(c => c.Id).OrderBy(g => g), parties.Where(p => p.Contains("contacttemplateid")).Select(p => p.GetAttributeValue<EntityReference>("contacttemplateid").Id).OrderBy(g => g));
 
             var deleted = new Entity("contact", Guid.NewGuid());
-            var refusing = MiddlewareBuilder.New()
-                .Use(next => (context, request) => request is CreateRequest create && create.Target.GetAttributeValue<EntityReference>("contacttemplateid")?.Id == deleted.Id
-                    ? throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault(), "contact " + deleted.Id + " does not exist")
-                    : next(context, request))
-                .AddCrud().AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly).UseCrud().UseMessages()
-                .SetLicense(FakeXrmEasyLicense.RPL_1_5).Build();
-            var ex = Assert.Throws<Exception>(() => Call("CreateActivitiesForMarketingList", refusing.GetOrganizationService(), 2, new EntityCollection(new List<Entity> { contacts[0], deleted }), campaign.Id, stepId, "list info"));
+            var refusing = new FakeOrganization
+            {
+                Refusal = request => request is CreateRequest create && create.Target.GetAttributeValue<EntityReference>("contacttemplateid")?.Id == deleted.Id
+                    ? "contact " + deleted.Id + " does not exist" : null
+            };
+            var ex = Assert.Throws<Exception>(() => Call("CreateActivitiesForMarketingList", refusing.Service, 2, new EntityCollection(new List<Entity> { contacts[0], deleted }), campaign.Id, stepId, "list info"));
             Assert.Contains(deleted.Id.ToString(), ex.Message);
         }
 

@@ -5,6 +5,7 @@ using System.Activities;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.ServiceModel;
 using System.Xml.Linq;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.Enums;
@@ -27,7 +28,9 @@ namespace PowerMarketingAutomation.Host
         public FakeOrganization(params Entity[] entities)
         {
             Context = MiddlewareBuilder.New()
-                .Use(next => (context, request) => AnswerAliases(request, next(context, InUtc(request))))
+                .Use(next => (context, request) => Refusal?.Invoke(request) is string reason
+                    ? throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = reason }, reason)
+                    : AnswerAliases(request, next(context, InUtc(request))))
                 .AddCrud()
                 .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.RetrieveEntityRequestExecutor).Assembly)
                 .AddFakeMessageExecutors(typeof(FakeOrganization).Assembly)
@@ -43,6 +46,12 @@ namespace PowerMarketingAutomation.Host
         }
 
         public IXrmFakedContext Context { get; }
+
+        /// <summary>
+        /// Why the organization refuses a request with a fault, as Dataverse refuses a write that names a record that
+        /// is gone; null accepts it
+        /// </summary>
+        public Func<OrganizationRequest, string> Refusal { get; set; }
 
         public IOrganizationService Service { get; }
 
