@@ -56,9 +56,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
 
         public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
         {
-            var context = (IPluginExecutionContext) pvdr.GetService(typeof(IPluginExecutionContext));
-            this.passedDetail =
-                TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGridExtension.JsonHelper.JsonDeserialize<PassedDetail>(strParams);
+            this.passedDetail = JsonHelper.JsonDeserialize<PassedDetail>(strParams);
             this.entityCollection = new List<NurtureRecord>();
             tz = GetTimezone(svc, new Guid(this.passedDetail.CurrentUserID));
             GetActiveCampaigns(svc);
@@ -134,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
                     record.StepType = Enum.GetName(typeof(StepType), value);
                 }
 
-                bool success = DateTime.TryParse(action.Attributes["createdon"].ToString(), out dtCreate);
+                DateTime.TryParse(action.Attributes["createdon"].ToString(), out dtCreate);
 
                 record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt", CultureInfo.InvariantCulture);
 
@@ -187,7 +185,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
                     record.StepType = Enum.GetName(typeof(StepType), value);
                 }
 
-                bool success = DateTime.TryParse(localCampaign.Attributes["createdon"].ToString(), out dtCreate);
+                DateTime.TryParse(localCampaign.Attributes["createdon"].ToString(), out dtCreate);
 
                 record.CreatedOn = ConvertCreatedOnTime(dtCreate, tz).ToString("MM/dd/yyyy hh:mm tt", CultureInfo.InvariantCulture);
 
@@ -195,24 +193,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
             }
         }
 
-        private DateTime ConvertCreatedOnTime(DateTime san, string tz)
+        private DateTime ConvertCreatedOnTime(DateTime createdOn, string tz)
         {
-            var standardTimeZone = tz;
             ReadOnlyCollection<TimeZoneInfo> timeZoneInfos = TimeZoneInfo.GetSystemTimeZones();
 
             if (timeZoneInfos != null && timeZoneInfos.Count > 0)
             {
                 var timeZoneInfoCollection =
-                    timeZoneInfos.Where(cd => cd.StandardName.ToUpper().Equals(standardTimeZone.ToUpper())).ToList();
+                    timeZoneInfos.Where(cd => cd.StandardName.ToUpper().Equals(tz.ToUpper())).ToList();
 
                 if (timeZoneInfoCollection != null && timeZoneInfoCollection.Count > 0)
                 {
                     TimeZoneInfo timezoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZoneInfoCollection[0].Id);
-                    DateTime ttt = TimeZoneInfo.ConvertTimeFromUtc(san, timezoneInfo);
-                    return ttt;
+                    return TimeZoneInfo.ConvertTimeFromUtc(createdOn, timezoneInfo);
                 }
             }
-            return san;
+            return createdOn;
         }
 
         private string GetTimezone(IOrganizationService service, Guid currentUserId)

@@ -27,8 +27,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.CampaignGri
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-            T obj = (T)ser.ReadObject(ms);
-            return obj;
+            return (T)ser.ReadObject(ms);
         }
     }
 }

@@ -211,12 +211,10 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                         throw new Exception("This campaign does not yet have a step - please save the email module first to run this campaign.");
                     }
                     var entityJson = actionStringArray[2];
-                    var entityList = ConvertJsonToJObject<List<EntityToRunCampaign>>(entityJson);
+                    var entityList = ConvertJsonToObject<List<EntityToRunCampaign>>(entityJson);
 
-                    int iItemsRun = 0;
                     foreach (var entityToRun in entityList)
                     {
-                        iItemsRun++;
                         if (entityToRun.LogicalName == "account" ||
                             entityToRun.LogicalName == "contact")
                         {
@@ -259,9 +257,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                         LogicalName = "activityparty"
                     };
 
-                    var campaignAutomtionEntityResponse = (RetrieveEntityResponse)svc.Execute(campaignAutomationEntityRequest);
+                    var campaignAutomationEntityResponse = (RetrieveEntityResponse)svc.Execute(campaignAutomationEntityRequest);
 
-                    _campaignAutomationOTC = campaignAutomtionEntityResponse.EntityMetadata.ObjectTypeCode.Value;
+                    _campaignAutomationOTC = campaignAutomationEntityResponse.EntityMetadata.ObjectTypeCode.Value;
 
                     _success = true;
                 }
@@ -274,7 +272,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                     _success = true;
                 } else if(strParams.StartsWith("delstepcount")) {
                     var stepsString = strParams.Substring(13);
-                    var stepList = ConvertJsonToJObject<List<Guid>>(stepsString);
+                    var stepList = ConvertJsonToObject<List<Guid>>(stepsString);
                     _success = GetStepMemberCount(stepList, svc);
 
                 } else if(strParams.StartsWith("report")) {
@@ -321,8 +319,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
             EntityCollection result = svc.RetrieveMultiple(new FetchExpression(fetchXML));
 
-            stepReports = ParseReportResult(stepReports, result);
-            return stepReports;
+            return ParseReportResult(stepReports, result);
         }
         private Dictionary<Guid, StepReport> ParseReportResult(Dictionary<Guid, StepReport> stepReports, EntityCollection result) {
             foreach(var entity in result.Entities) {
@@ -401,7 +398,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             }
             return listMembers;
         }
-        private void CreateActivitiesForMarketingList(IOrganizationService svc, int batchSize, EntityCollection allListMembers, Guid campaignGuid, Guid stepId, string campaignId)
+        private void CreateActivitiesForMarketingList(IOrganizationService svc, int batchSize, EntityCollection allListMembers, Guid campaignGuid, Guid stepId, string entityListInfo)
         {
 
             try
@@ -409,8 +406,8 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                 string faults = "";
                 for(List<Entity> entityList = allListMembers.Entities.ToList(); entityList.Count > 0; entityList = entityList.Skip(batchSize).ToList())
                 {
-                    var entitytMembers = entityList.Take(batchSize).ToList();
-                    ExecuteMultipleResponse response = CreateActivityBatch(svc, entitytMembers, campaignGuid, stepId, campaignId);
+                    var entityMembers = entityList.Take(batchSize).ToList();
+                    ExecuteMultipleResponse response = CreateActivityBatch(svc, entityMembers, campaignGuid, stepId, entityListInfo);
                     foreach (var item in response.Responses.Where(r => r.Fault != null))
                         faults = faults + item.Fault.Message + " ";
                 }
@@ -423,7 +420,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             }
 
         }
-        private ExecuteMultipleResponse CreateActivityBatch(IOrganizationService svc, List<Entity> listMembers, Guid campaignGuid, Guid stepId, string campaignId)
+        private ExecuteMultipleResponse CreateActivityBatch(IOrganizationService svc, List<Entity> listMembers, Guid campaignGuid, Guid stepId, string entityListInfo)
         {
             var batchCreateOrganizationRequest = new ExecuteMultipleRequest()
             {
@@ -441,7 +438,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                 var donotemail = listMember.GetAttributeValue<string>("donotemail");
                 var location = !string.IsNullOrWhiteSpace(donotphone) ? donotphone + ":" + donotemail : donotemail;
 
-                var subject = location + "|" + campaignId;
+                var subject = location + "|" + entityListInfo;
                 Entity party = new Entity("activityparty");
                 party["name"] = subject;
                 party["campaign"] = new EntityReference("campaign", campaignGuid);
@@ -456,19 +453,18 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                     party["contacttemplateid"] = new EntityReference("contact", listMember.Id);
                 }
 
-                CreateRequest createActivitypointer = new CreateRequest();
-                createActivitypointer.Target = party;
-                batchCreateOrganizationRequest.Requests.Add(createActivitypointer);
+                CreateRequest createParty = new CreateRequest();
+                createParty.Target = party;
+                batchCreateOrganizationRequest.Requests.Add(createParty);
 
                 
             });
-            var response = (ExecuteMultipleResponse)svc.Execute(batchCreateOrganizationRequest);
-            return response;
+            return (ExecuteMultipleResponse)svc.Execute(batchCreateOrganizationRequest);
         }
-        private void CreateAdItem(Guid campaignGuid, Guid stepId, string logicalName, Guid logicalId, IOrganizationService svc, string campaignId, string entityName)
+        private void CreateAdItem(Guid campaignGuid, Guid stepId, string logicalName, Guid logicalId, IOrganizationService svc, string entityListInfo, string entityName)
         {
             
-            string subject = entityName + "|" + campaignId;
+            string subject = entityName + "|" + entityListInfo;
             Entity party = new Entity("activityparty");
             party["name"] = subject;
             party["campaign"] = new EntityReference("campaign", campaignGuid);
@@ -483,7 +479,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             }
 
 
-            Guid ret = svc.Create(party);
+            svc.Create(party);
         }
 
         private void GetStepNames(Guid campaignId, IOrganizationService svc)
@@ -497,17 +493,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             stepQuery.ColumnSet.Columns.Add("name");
             stepQuery.Criteria.AddCondition("campaignid", ConditionOperator.Equal, campaignId);
 
-            EntityCollection stepAcivity = svc.RetrieveMultiple(stepQuery);
+            EntityCollection campaigns = svc.RetrieveMultiple(stepQuery);
 
-            if (stepAcivity.Entities[0].GetAttributeValue<EntityReference>("firststepid") != null)
+            if (campaigns.Entities[0].GetAttributeValue<EntityReference>("firststepid") != null)
             {
-                _firstStep = stepAcivity.Entities[0].GetAttributeValue<EntityReference>("firststepid").Id;
-                _firstStepName = stepAcivity.Entities[0].GetAttributeValue<EntityReference>("firststepid").Name;
+                _firstStep = campaigns.Entities[0].GetAttributeValue<EntityReference>("firststepid").Id;
+                _firstStepName = campaigns.Entities[0].GetAttributeValue<EntityReference>("firststepid").Name;
             }
 
-            if (stepAcivity.Entities[0].GetAttributeValue<string>("name") != null)
+            if (campaigns.Entities[0].GetAttributeValue<string>("name") != null)
             {
-                _campaignName = stepAcivity.Entities[0].GetAttributeValue<string>("name");
+                _campaignName = campaigns.Entities[0].GetAttributeValue<string>("name");
             }
         }
 
@@ -631,11 +627,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             {
                 _campaignStepGuid = svc.Create(stepCreate);
 
-                if (!formStep.ParentId.HasValue)
-                {
-                    var campaignGuid = formStep.Campaign.Value;
-                }
-                else
+                if (formStep.ParentId.HasValue)
                 {
                     var parentGuid = formStep.ParentId.Value;
                     var parentPath = formStep.ParentPath;
@@ -654,10 +646,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
         private void AddStepToItem(Guid campaignId, Guid stepId, IOrganizationService svc)
         {
-            var campaignRetreive = new Entity("campaign");
             var campaignColumnSet = new ColumnSet("firststepid");
 
-            campaignRetreive = svc.Retrieve("campaign", campaignId, campaignColumnSet);
+            var campaignRetreive = svc.Retrieve("campaign", campaignId, campaignColumnSet);
             campaignRetreive["firststepid"] = new EntityReference("campaignactivity", stepId);
             campaignRetreive.Id = campaignId;
 
@@ -666,10 +657,9 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
         }
         private void AddStepToItem(Guid parentId, Guid stepId, bool parentPath, IOrganizationService svc)
         {
-            var parentStepRetreive = new Entity("campaignactivity");
             var parentColumnSet = new ColumnSet("falsestepid", "truestepid");
 
-            parentStepRetreive = svc.Retrieve("campaignactivity", parentId, parentColumnSet);
+            var parentStepRetreive = svc.Retrieve("campaignactivity", parentId, parentColumnSet);
 
             if(parentPath)
             {
@@ -701,14 +691,14 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
                 bitlyRequest.Timeout = 20000;
                 bitlyRequest.ContentType = @"application/json";
 
-                var webResponse = (HttpWebResponse)bitlyRequest.GetResponse();
+                var webResponse = bitlyRequest.GetResponse();
                 var respStream = webResponse.GetResponseStream();
                 var reader = new StreamReader(respStream);
 
                 
                 string objText = reader.ReadToEnd();
                 
-                BitlyShortenBody bitly = ConvertJsonToJObject<BitlyShortenBody>(objText);
+                BitlyShortenBody bitly = ConvertJsonToObject<BitlyShortenBody>(objText);
 
                 if(bitly != null && bitly.status_code == "200")
                 {
@@ -730,13 +720,13 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
         }
         private string GetBitlyApiKey(IOrganizationService svc)
         {
-            var columnSet = new FilterExpression();
-            columnSet.AddCondition("firstname", ConditionOperator.Equal, "bitly.api");
+            var filter = new FilterExpression();
+            filter.AddCondition("firstname", ConditionOperator.Equal, "bitly.api");
 
             var bitlyApiUserRequest = new QueryExpression {
                 EntityName = "systemuser",
                 ColumnSet = new ColumnSet("firstname", "passwordhash"),
-                Criteria = columnSet,              
+                Criteria = filter,              
             };
 
             EntityCollection bitlyApiUserResult = svc.RetrieveMultiple(bitlyApiUserRequest);
@@ -876,8 +866,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
 
         private Guid ConvertToGuid(string jsonInput)
         {
-            Guid newGuid = Guid.Parse(jsonInput);
-            return newGuid;
+            return Guid.Parse(jsonInput);
         }
         private Step ConvertJsonToStep(string jsonInput)
         {
@@ -918,13 +907,12 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Extensions.StepExtensi
             }
         }
 
-        T ConvertJsonToJObject<T>(string obj)
+        T ConvertJsonToObject<T>(string obj)
         {
             DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(T));
 
             var ms = new MemoryStream(Encoding.UTF8.GetBytes(obj));
-            T jsonResponse = (T)jsonSerializer.ReadObject(ms);
-            return jsonResponse;
+            return (T)jsonSerializer.ReadObject(ms);
         }
     }
 
