@@ -25,7 +25,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow
 
         protected override void Execute(CodeActivityContext executionContext)
         {
-            var tracingService = executionContext.GetExtension<ITracingService>();
             var executionContextFactory = executionContext.GetExtension<IOrganizationServiceFactory>();
             var service = executionContextFactory.CreateOrganizationService(null);
 

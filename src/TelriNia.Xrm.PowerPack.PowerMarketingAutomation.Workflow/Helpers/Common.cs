@@ -32,9 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers
                 ds.WriteObject(stream, obj);
                 stream.Position = 0;
                 StreamReader sr = new StreamReader(stream);
-                var retval = sr.ReadToEnd();
-
-                return retval;
+                return sr.ReadToEnd();
             }
         }
 
@@ -54,7 +52,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Helpers
             }
             else
             {
-                retVal = ex.Message.ToString();
+                retVal = ex.Message;
             }
 
             return retVal;

@@ -30,9 +30,6 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
         {
             Common.ThrowIfEntityReferenceIsNull(regarding);
 
-            //get the incoming properties.
-            var Guid = this.Guid;
-
             //check for empty argument exceptions.
             if (Guid == System.Guid.Empty) throw new ArgumentException("guid");
 
@@ -53,7 +50,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                         addMembersListRequest.MemberIds = new[] { regarding.Id };
                         addMembersListRequest.ListId = Guid;
 
-                        var result = service.Execute(addMembersListRequest);
+                        service.Execute(addMembersListRequest);
                         
                         return true;
                     }

@@ -27,17 +27,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             try
             {
 
-                var lead = service.Retrieve(regarding.LogicalName, regarding.Id, new ColumnSet(true));
-                var to = new EntityReference(lead.GetAttributeValue<EntityReference>("ownerid").LogicalName, lead.GetAttributeValue<EntityReference>("ownerid").Id);
+                var regardingEntity = service.Retrieve(regarding.LogicalName, regarding.Id, new ColumnSet(true));
+                var ownerId = new EntityReference(regardingEntity.GetAttributeValue<EntityReference>("ownerid").LogicalName, regardingEntity.GetAttributeValue<EntityReference>("ownerid").Id);
 
-                Description = SlugsHelper.ReplaceSlugs(lead, Description, service);
+                Description = SlugsHelper.ReplaceSlugs(regardingEntity, Description, service);
 
                 Entity task = new Entity("task");
                 task.Attributes["subject"] = subject;
                 if (!string.IsNullOrWhiteSpace(Description))
                     task.Attributes["description"] = Description;
                 task.Attributes["regardingobjectid"] = regarding;
-                task.Attributes["ownerid"] = to;
+                task.Attributes["ownerid"] = ownerId;
                 var prio = new OptionSetValue {Value = ConvertPriorityStringToInt(Priority)};
                 task.Attributes["prioritycode"] = prio;
 

@@ -25,17 +25,17 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
 
             try
             {
-                Entity task = new Entity("bulkoperation");
+                Entity bulkOperation = new Entity("bulkoperation");
 
                 if (regarding.LogicalName == "lead")
-                    task["leadid"] = regarding;
+                    bulkOperation["leadid"] = regarding;
                 else if (regarding.LogicalName == "contact")
-                    task["contactid"] = regarding;
+                    bulkOperation["contactid"] = regarding;
 
-                task["campaign"] = new EntityReference("campaign", campaignId);
-                task["systemjob"] = new EntityReference("systemjob", stepId);
+                bulkOperation["campaign"] = new EntityReference("campaign", campaignId);
+                bulkOperation["systemjob"] = new EntityReference("systemjob", stepId);
 
-                Guid taskID = service.Create(task);
+                service.Create(bulkOperation);
                 return true;
             }
             catch (Exception ex)

@@ -37,22 +37,22 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 var ownedBy = result.GetAttributeValue<EntityReference>("ownerid");
                 Body = SlugsHelper.ReplaceSlugs(result, Body, service);
 
-                var letter = new Entity("activityparty");
+                var toParty = new Entity("activityparty");
                 if (ownedBy.LogicalName == "systemuser")
                 {
                     Message = "Can not send notification when owner is user.";
                     return true;
                 }
 
-                letter["partyid"] = ownedBy;
+                toParty["partyid"] = ownedBy;
                 var to = new EntityCollection();
-                to.Entities.Add(letter);
+                to.Entities.Add(toParty);
 
-                var letter2 = new Entity("activityparty");
-                letter2["partyid"] = ownedBy;
+                var bccParty = new Entity("activityparty");
+                bccParty["partyid"] = ownedBy;
 
                 var bcc = new EntityCollection();
-                bcc.Entities.Add(letter2);
+                bcc.Entities.Add(bccParty);
 
                 Entity email = new Entity("email");
                 email["to"] = to;

@@ -48,7 +48,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                     marketingListRequest.ListId = listGuid;
                     marketingListRequest.EntityId = regarding.Id;
 
-                    var response = service.Execute(marketingListRequest);
+                    service.Execute(marketingListRequest);
                     return true;
                 }
                 return false;

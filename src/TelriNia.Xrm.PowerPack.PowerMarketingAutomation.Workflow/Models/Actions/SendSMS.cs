@@ -42,7 +42,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
             {
                 var currentEntity = service.Retrieve(regarding.LogicalName, regarding.Id, new ColumnSet(true));
 
-                var concurrencyWorkflowOwnerId = new EntityReference(
+                var ownerId = new EntityReference(
                     currentEntity.GetAttributeValue<EntityReference>("ownerid").LogicalName,
                     currentEntity.GetAttributeValue<EntityReference>("ownerid").Id);
 
@@ -79,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerMarketingAutomation.Workflow.Models.Action
                 sms.Attributes["regardingobjectid"] = regarding;
                 sms.Attributes["subject"] = message;
                 sms.Attributes["phonenumber"] = cleanPhone;
-                sms.Attributes["ownerid"] = concurrencyWorkflowOwnerId;
+                sms.Attributes["ownerid"] = ownerId;
 
                 var smsId = service.Create(sms);
 
